@@ -115,7 +115,7 @@ public static class ManagedClient
             progress?.Report("Your managed game files already match. No replacement needed.");
             return previous;
         }
-        StoragePreflight.Ensure((root, files.Sum(file => file.Size)));
+        StoragePreflight.Ensure([(root, files.Sum(file => file.Size))]);
         string id = "client-" + Guid.NewGuid().ToString("N");
         string staging = SafePath(root, id);
         Directory.CreateDirectory(staging);

@@ -47,3 +47,94 @@ public static class ManagedAshita
                 "your retail PlayOnline installation.");
     }
 }
+
+/// <summary>Writes the Legendary boot profile (config/boot/Legendary[-slug].ini) that the Ashita launcher starts.</summary>
+public static class AshitaBootService
+{
+    const string ProfileName = "Legendary";
+
+    /// <summary>Ashita-cli.exe for v4, injector.exe for v3 (ashita.exe when a build ships only that).</summary>
+    public static string? FindLauncher(string ashitaPath)
+    {
+        var names = PathFinder.DetectAshita(ashitaPath) switch
+        {
+            AshitaEdition.V4 => new[] { "Ashita-cli.exe", "ashita.exe" },
+            AshitaEdition.V3 => new[] { "injector.exe", "ashita.exe" },
+            _ => []
+        };
+        return names.Select(name => Path.Combine(ashitaPath, name)).FirstOrDefault(File.Exists);
+    }
+
+    /// <summary>Writes the loader and its command into the boot profile; sets an English client region when the game folder is supplied.</summary>
+    public static void WriteLegendaryProfile(string ashitaPath, string? xiloaderPath, string command, string? displaySlug, string? ffxiPath)
+    {
+        var path = ProfilePath(ashitaPath, displaySlug);
+        var ini = SimpleIni.Load(path);
+        ini.Set("ashita.launcher", "autoclose", "1");
+        ini.Set("ashita.launcher", "name", Profile(displaySlug));
+        if (!string.IsNullOrWhiteSpace(ffxiPath))
+        {
+            var region = ClientRegion.RequireEnglish(ffxiPath);
+            command = ClientRegion.LoaderCommand(command, region);
+            var language = ClientRegion.AshitaLanguage(region).ToString();
+            ini.Set("ashita.language", "playonline", language);
+            ini.Set("ashita.language", "ashita", language);
+        }
+        ini.Set("ashita.boot", "file", xiloaderPath ?? "");
+        ini.Set("ashita.boot", "command", command);
+        ini.Set("ashita.boot", "gamemodule", "ffximain.dll");
+        ini.Set("ashita.boot", "script", "default.txt");
+        ini.Save(path);
+    }
+
+    public static string LauncherArguments(string ashitaPath, string? displaySlug) => Profile(displaySlug) + ".ini";
+
+    /// <summary>Mirrors launcher graphics into the boot profile's FFXI registry values.</summary>
+    public static void WriteGraphics(string clientPath, int width, int height, int uiScalePercent, string windowMode, string graphicsQuality, string? slug)
+    {
+        if (string.IsNullOrWhiteSpace(clientPath) || !Directory.Exists(clientPath)) return;
+        var path = ProfilePath(clientPath, slug);
+        var ini = SimpleIni.Load(path);
+        var (menuWidth, menuHeight) = GraphicsService.MenuResolution(width, height, uiScalePercent);
+        var (mips, animation, bump) = graphicsQuality.ToLowerInvariant() switch
+        {
+            "performance" => ("0", "0", "0"),
+            "balanced" => ("4", "1", "1"),
+            _ => ("6", "2", "1")
+        };
+        ini.Set("ffxi.registry", "0000", mips);
+        ini.Set("ffxi.registry", "0001", width.ToString());
+        ini.Set("ffxi.registry", "0002", height.ToString());
+        ini.Set("ffxi.registry", "0011", animation);
+        ini.Set("ffxi.registry", "0017", bump);
+        // 0 fullscreen, 1 windowed, 3 borderless window
+        ini.Set("ffxi.registry", "0034", windowMode.ToLowerInvariant() switch { "fullscreen" => "0", "windowed" => "1", _ => "3" });
+        ini.Set("ffxi.registry", "0037", menuWidth.ToString());
+        ini.Set("ffxi.registry", "0038", menuHeight.ToString());
+        ini.Save(path);
+    }
+
+    public static void WriteGamepad(string clientPath, string padMode, string padSin, string? padGuid, bool enabled, string? slug)
+    {
+        var path = ProfilePath(clientPath, slug);
+        var ini = SimpleIni.Load(path);
+        ini.Set("ashita.input", "gamepad.disableenumeration", enabled ? "0" : "1");
+        ini.Set("ffxi.registry", "padmode000", padMode);
+        ini.Set("ffxi.registry", "padsin000", padSin);
+        if (string.IsNullOrWhiteSpace(padGuid)) ini.Remove("ffxi.registry", "padguid000");
+        else ini.Set("ffxi.registry", "padguid000", padGuid);
+        ini.Save(path);
+    }
+
+    public static string BuildXiloaderCommand(string serverHost, string username, string password, bool hairpin)
+    {
+        static string Arg(string value) => value.Length > 0 && !value.Any(c => char.IsWhiteSpace(c) || c == '"')
+            ? value : "\"" + value.Replace("\"", "\\\"") + "\"";
+        var command = $"--server {Arg(serverHost.Trim())} --user {Arg(username.Trim())} --pass {Arg(password)}";
+        return hairpin ? command + " --hairpin" : command;
+    }
+
+    static string Profile(string? slug) => string.IsNullOrWhiteSpace(slug) ? ProfileName : ProfileName + "-" + slug;
+
+    static string ProfilePath(string ashitaPath, string? slug) => Path.Combine(ashitaPath, "config", "boot", Profile(slug) + ".ini");
+}

@@ -62,6 +62,22 @@ public partial class MainWindow : Window
         return false;
     }
 
+    /// <summary>Region, registration and client-version blocks: a DAT update cannot repair them.</summary>
+    private bool ShowUnrepairableClientIssue()
+    {
+        var ffxi = _settings.FfxiPath;
+        if (_ready.CanPlay || string.IsNullOrWhiteSpace(ffxi) || !PathFinder.LooksLikeFfxi(ffxi))
+            return false;
+        var issue = ClientReady.RegionStatus(ClientRegion.Inspect(ffxi), ManagedClient.SetupAvailable)
+            ?? ClientReady.ClientVersionStatus(ClientFreeze.Inspect(ffxi), FrozenClientRestore.HasPendingRepair(ffxi),
+                ManagedClient.SetupAvailable);
+        if (issue == null || issue.UpdateNeeded)
+            return false;
+        SetFooter(issue.PlayReason);
+        System.Windows.MessageBox.Show(issue.Body, issue.Title, MessageBoxButton.OK, MessageBoxImage.Information);
+        return true;
+    }
+
     private async void UpdateDats_Click(object sender, System.Windows.RoutedEventArgs e)
     {
         if (!RequireClosedGames())
@@ -143,7 +159,7 @@ public partial class MainWindow : Window
                 _settings.FfxiPath,
                 ClientPath(),
                 destination,
-                automaticClientUpdate: !HandsOff);
+                patchAddons: !HandsOff);
             if (!string.IsNullOrWhiteSpace(itemDatSummary))
                 summary = summary + " " + itemDatSummary;
             var earlyDatSummary = await SelveRo.Services.EarlyDatService.EnsureInstalledAsync(
@@ -257,7 +273,7 @@ public partial class MainWindow : Window
                 summary = await _updates.ApplyAsync(
                     _settings.UpdateUrl,
                     destination,
-                    overlayMode: overlay,
+                    overlay: overlay,
                     progress).ConfigureAwait(true);
                 if (!string.IsNullOrWhiteSpace(restored))
                     summary = restored + " " + summary;
@@ -268,7 +284,7 @@ public partial class MainWindow : Window
                         _settings.FfxiPath,
                         ClientPath(),
                         destination,
-                        automaticClientUpdate: !HandsOff);
+                        patchAddons: !HandsOff);
                     if (!string.IsNullOrWhiteSpace(itemDatSummary))
                         summary = summary + " " + itemDatSummary;
                     var earlyDatSummary = await SelveRo.Services.EarlyDatService.EnsureInstalledAsync(
@@ -297,7 +313,7 @@ public partial class MainWindow : Window
                     _settings.FfxiPath,
                     ClientPath(),
                     XiPivotService.OverlayDirectory(_settings.ClientKind, pivot),
-                    automaticClientUpdate: !HandsOff);
+                    patchAddons: !HandsOff);
                 summary = seeded > 0
                     ? $"Wrote {seeded} Legendary DAT file(s) into the overlay. Relog if the game is open."
                     : "No packaged DAT files were found next to this launcher.";
@@ -319,6 +335,33 @@ public partial class MainWindow : Window
             UpdateButton.IsEnabled = true;
             ApplyPlayGate(_lastFeed);
         }
+    }
+
+    /// <summary>SetupLaunchButton and SettingsSetupButton: UPDATE, or set up / repair Legendary.</summary>
+    private async void SetupLegendary_Click(object sender, System.Windows.RoutedEventArgs e)
+    {
+        if (sender is ContentControl { Content: "UPDATE" })
+        {
+            Update_Click(sender, e);
+            return;
+        }
+
+        if (_busy || !RequireClosedGames())
+        {
+            return;
+        }
+
+        Persist();
+        if (ManagedClient.SetupAvailable)
+        {
+            await PrepareManagedClientAsync(updateAfterSetup: true);
+            return;
+        }
+
+        var client = ClientPath();
+        await RunFullSetupAsync(!string.IsNullOrWhiteSpace(client) && PathFinder.LooksLikeClient(_settings.ClientKind, client)
+            ? client
+            : null);
     }
 
     private void RefreshSetupPaths()
@@ -676,6 +719,8 @@ public partial class MainWindow : Window
     {
         Process.Start(new ProcessStartInfo { FileName = url, UseShellExecute = true });
     }
+
+    private void CreateAccount_Click(object sender, RoutedEventArgs e) => OpenUrl(PortalUrl());
 
     private string PortalUrl()
     {

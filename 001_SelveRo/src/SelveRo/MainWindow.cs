@@ -56,8 +56,26 @@ public partial class MainWindow : Window
             AddonsFooter.Text = $"{list.Count} shown  ·  tick Load on play, or press Install for something new";
     }
 
+    private static void SelectCombo(ComboBox combo, string value)
+    {
+        combo.SelectedIndex = Math.Max(0, combo.Items.IndexOf(value));
+    }
+
     private string ClientPath()
         => _settings.ClientKind == "Rennetia" ? _settings.RennetiaPath : _settings.AshitaPath;
+
+    /// <summary>Null when cancelled. Services may ask from a worker thread, so the dialog runs on the dispatcher.</summary>
+    private string? PickFolder(string title) => Dispatcher.Invoke(() =>
+    {
+        var dialog = new OpenFolderDialog { Title = title };
+        return dialog.ShowDialog(this) == true ? dialog.FolderName : null;
+    });
+
+    private string? PickZip(string title) => Dispatcher.Invoke(() =>
+    {
+        var dialog = new OpenFileDialog { Title = title, Filter = "ZIP archive (*.zip)|*.zip" };
+        return dialog.ShowDialog(this) == true ? dialog.FileName : null;
+    });
 
     private async void AddonRow_Click(object sender, MouseButtonEventArgs e)
     {

@@ -15,7 +15,7 @@ namespace SelveRo;
 
 public partial class MainWindow
 {
-    private async Task FinishClientChoiceAsync(bool fresh, string existing)
+    private async Task FinishClientChoiceAsync(bool fresh, string? existing = null)
     {
         if (_busy || _clientChoiceInProgress || !RequireClosedGames()) return;
         var previous = _settings;
@@ -62,6 +62,75 @@ public partial class MainWindow
             if (!_lastSetupSucceeded)
                 SetFooter("Setup did not finish. Your previous client selection and saved settings have been retained.");
         }
+    }
+
+    private async Task PrepareManagedClientAsync(bool copyExisting = false, bool updateAfterSetup = false)
+    {
+        _lastSetupSucceeded = false;
+        _busy = true;
+        _setupCancellation = new CancellationTokenSource();
+        ApplyPlayGate(_lastFeed);
+        SetFooter("Preparing your separate Legendary game copy…");
+        try
+        {
+            await ManagedSetupService.PrepareAsync(_settings, new Progress<string>(SetFooter), _setupCancellation.Token);
+            _lastSetupSucceeded = true;
+            SaveSettings();
+            ApplySettingsToUi();
+            ApplyHubChrome();
+        }
+        catch (Exception ex)
+        {
+            App.Log("managed-setup", ex);
+            SetFooter(ex.Message);
+            MessageBox.Show(ex.Message, "Legendary setup", MessageBoxButton.OK, MessageBoxImage.Error);
+        }
+        finally
+        {
+            _busy = false;
+            _setupCancellation.Dispose();
+            _setupCancellation = null;
+            ApplyPlayGate(_lastFeed);
+        }
+        if (_lastSetupSucceeded && updateAfterSetup)
+            await RefreshUpdateStatusAsync();
+    }
+
+    private async Task RunFullSetupAsync(string? existingClientPath)
+    {
+        _lastSetupSucceeded = false;
+        _busy = true;
+        _setupCancellation = new CancellationTokenSource();
+        ApplyPlayGate(_lastFeed);
+        SetFooter("Setting up Legendary…");
+        try
+        {
+            var result = await _setup.RunAsync(_settings.ClientKind, existingClientPath, _updates, _settings.UpdateUrl,
+                new Progress<string>(SetFooter), _setupCancellation.Token);
+            if (_settings.ClientKind == "Rennetia")
+                _settings.RennetiaPath = result.ClientPath;
+            else
+                _settings.AshitaPath = result.ClientPath;
+            _settings.XiPivotPath = result.PivotPath;
+            _lastSetupSucceeded = true;
+            SaveSettings();
+            ApplySettingsToUi();
+            ApplyHubChrome();
+            SetFooter(string.Join(" ", result.Notes));
+        }
+        catch (Exception ex)
+        {
+            App.Log("setup", ex);
+            SetFooter(ex.Message);
+            MessageBox.Show(ex.Message, "Legendary setup", MessageBoxButton.OK, MessageBoxImage.Error);
+        }
+        finally
+        {
+            _busy = false;
+            _setupCancellation.Dispose();
+            _setupCancellation = null;
+        }
+        await RefreshUpdateStatusAsync();
     }
 
     private void ChangeClient_Click(object sender, RoutedEventArgs e)
@@ -164,6 +233,93 @@ public partial class MainWindow
         button.BorderBrush = selected
             ? new SolidColorBrush(Color.FromRgb(0xD4, 0xB1, 0x5A))
             : Brushes.Transparent;
+    }
+
+    // ---- display ----
+
+    /// <summary>The login chosen under Display → Apply to; null for Default (new logins).</summary>
+    private SavedLogin? DisplayTarget() => _settings.Logins.FirstOrDefault(x => x.Id == _displayLoginId);
+
+    private void FillGraphicsBoxes()
+    {
+        _graphicsReady = false;
+        DisplayLoginBox.Items.Clear();
+        DisplayLoginBox.Items.Add(new ComboBoxItem { Content = "Default (new logins)", Tag = "" });
+        foreach (var login in _settings.Logins)
+            DisplayLoginBox.Items.Add(new ComboBoxItem { Content = string.IsNullOrWhiteSpace(login.Label) ? login.Username : login.Label, Tag = login.Id });
+        var target = DisplayTarget();
+        DisplayLoginBox.SelectedIndex = target == null ? 0 : _settings.Logins.IndexOf(target) + 1;
+
+        var plan = DisplaySettings.Resolve(_settings, target);
+        var resolution = GraphicsService.FormatResolution(plan.Width, plan.Height);
+        ResolutionBox.ItemsSource = GraphicsService.ResolutionChoices();
+        SelectCombo(ResolutionBox, ResolutionBox.Items.Cast<string>().FirstOrDefault(x => x.StartsWith(resolution, StringComparison.Ordinal)) ?? "Custom");
+        CustomResolutionBox.Text = resolution;
+        CustomResolutionBox.Visibility = ResolutionBox.SelectedItem as string == "Custom" ? Visibility.Visible : Visibility.Collapsed;
+        WindowModeBox.ItemsSource = GraphicsService.WindowModes;
+        SelectCombo(WindowModeBox, plan.WindowMode);
+        QualityBox.ItemsSource = GraphicsService.Qualities;
+        SelectCombo(QualityBox, plan.GraphicsQuality);
+        UiScaleBox.ItemsSource = GraphicsService.UiScaleChoices;
+        SelectCombo(UiScaleBox, GraphicsService.FormatUiScale(plan.UiScalePercent));
+        GamepadBox.ItemsSource = GamepadService.Modes;
+        SelectCombo(GamepadBox, GamepadService.Normalize(plan.GamepadMode));
+        RefreshGamepadHint();
+        _graphicsReady = true;
+    }
+
+    /// <summary>Writes the Display boxes into the login (or the defaults) they were filled for.</summary>
+    private void CollectGraphics()
+    {
+        var login = DisplayTarget();
+        if (!_graphicsReady || (DisplayLoginBox.SelectedItem as ComboBoxItem)?.Tag as string != (login?.Id ?? ""))
+            return;
+        var choice = (string)ResolutionBox.SelectedItem;
+        var (width, height) = GraphicsService.ParseResolution(choice == "Custom" ? CustomResolutionBox.Text : choice);
+        var mode = (string)WindowModeBox.SelectedItem;
+        var quality = (string)QualityBox.SelectedItem;
+        var scale = GraphicsService.ParseUiScale((string)UiScaleBox.SelectedItem);
+        var pad = (string)GamepadBox.SelectedItem;
+        if (login != null)
+        {
+            login.ScreenWidth = width;
+            login.ScreenHeight = height;
+            login.WindowMode = mode;
+            login.GraphicsQuality = quality;
+            login.UiScalePercent = scale;
+            login.GamepadMode = pad;
+        }
+        else
+        {
+            _settings.ScreenWidth = width;
+            _settings.ScreenHeight = height;
+            _settings.WindowMode = mode;
+            _settings.GraphicsQuality = quality;
+            _settings.UiScalePercent = scale;
+            _settings.GamepadMode = pad;
+        }
+    }
+
+    private void RefreshGamepadHint()
+    {
+        GamepadHint.Text = GamepadService.Preview(_settings.ClientKind,
+            GamepadBox.SelectedItem as string ?? DisplaySettings.Resolve(_settings, DisplayTarget()).GamepadMode);
+    }
+
+    private void DisplayLogin_Changed(object sender, SelectionChangedEventArgs e)
+    {
+        if (!_graphicsReady) return;
+        _displayLoginId = (DisplayLoginBox.SelectedItem as ComboBoxItem)?.Tag as string ?? "";
+        FillGraphicsBoxes();
+    }
+
+    private void Graphics_Changed(object sender, RoutedEventArgs e)
+    {
+        if (!_graphicsReady) return;
+        CustomResolutionBox.Visibility = ResolutionBox.SelectedItem as string == "Custom" ? Visibility.Visible : Visibility.Collapsed;
+        CollectGraphics();
+        SaveSettings();
+        RefreshGamepadHint();
     }
 
     // ---- instructions ----
@@ -332,6 +488,20 @@ public partial class MainWindow
         InstructionsHost.Children.Add(card);
     }
 
+    private void CopyDiagnosticReport_Click(object sender, RoutedEventArgs e)
+    {
+        try
+        {
+            System.Windows.Clipboard.SetText(SupportReport.Create(_settings, _ready));
+            SetFooter("Diagnostic report copied to the clipboard. Paste it into your message to Legendary support.");
+        }
+        catch (Exception ex)
+        {
+            App.Log("support-report", ex);
+            SetFooter("Could not copy the diagnostic report: " + ex.Message);
+        }
+    }
+
     // ---- legendary addon ----
 
     private void EnsureLegendaryAddon()
@@ -401,7 +571,7 @@ public partial class MainWindow
                 var result = await _updates.ApplyAsync(
                     _settings.UpdateUrl,
                     pivotOverlay,
-                    allowCreateFolder: true,
+                    overlay: true,
                     new Progress<string>(SetFooter));
                 if (feed.Manifest != null)
                 {

@@ -42,7 +42,7 @@ public static class LauncherPackage {
             if (channel.ReadToEnd().Trim() != "managed-stable")
                 throw new IOException("Unexpected managed update channel.");
         }
-        StoragePreflight.Ensure((destination, total));
+        StoragePreflight.Ensure([(destination, total)]);
         ZipFile.ExtractToDirectory(archive, destination, overwriteFiles: false);
     }
 

@@ -132,7 +132,7 @@ public partial class MainWindow : Window
                             EnsurePacketFlow();
                         }
                         await RefreshUpdateStatusAsync();
-                        await RefreshLauncherUpdateAsync(silentIfNone: true);
+                        await RefreshLauncherUpdateAsync(applyIfReady: true);
                         RefreshAddons();
                         await RefreshPortalAsync();
                     }
@@ -149,7 +149,7 @@ public partial class MainWindow : Window
             _settings ??= new AppSettings();
             App.Log("mainwindow", ex);
             try { ShowWelcome(); } catch (Exception welcomeEx) { App.Log("welcome", welcomeEx); }
-            Dispatcher.BeginInvoke(() => App.ShowFatal(ex, continueRunning: true));
+            Dispatcher.BeginInvoke(() => App.ShowFatal(ex));
         }
     }
 
@@ -182,7 +182,7 @@ public partial class MainWindow : Window
         if (ManagedClient.SetupAvailable)
         {
             RefreshPortalAsync();
-            _ = RefreshLauncherUpdateAsync(silentIfNone: true);
+            _ = RefreshLauncherUpdateAsync(applyIfReady: true);
             return;
         }
         var overlayPivot = ResolvedPivot();
@@ -190,7 +190,7 @@ public partial class MainWindow : Window
         {
             ItemDatGuard.ApplyAfterOverlayWrite(
                 _settings.ClientKind, _settings.FfxiPath, ClientPath(),
-                XiPivotService.OverlayDirectory(_settings.ClientKind, overlayPivot), repairMissingFiles: !HandsOff);
+                XiPivotService.OverlayDirectory(_settings.ClientKind, overlayPivot), patchAddons: !HandsOff);
         }
         else if (!HandsOff && !OverlayHealth.GameLooksRunning())
         {
@@ -207,7 +207,7 @@ public partial class MainWindow : Window
             EnsurePacketFlow();
         }
         RefreshPortalAsync();
-        _ = RefreshLauncherUpdateAsync(silentIfNone: true);
+        _ = RefreshLauncherUpdateAsync(applyIfReady: true);
     }
 
     private void ApplyHubChrome()
@@ -305,6 +305,18 @@ public partial class MainWindow : Window
         CollectSettings();
         SaveSettings();
         RefreshSetupPaths();
+    }
+
+    /// <summary>Browse beside a Settings → Folders box: Tag is the box, ToolTip the dialog title.</summary>
+    private void BrowseFolder_Click(object sender, RoutedEventArgs e)
+    {
+        if (sender is not FrameworkElement { Tag: TextBox box } button)
+            return;
+        var picked = PickFolder(button.ToolTip as string ?? "Select a folder");
+        if (picked == null)
+            return;
+        box.Text = picked;
+        Persist();
     }
 
     private void SyncManageClientBoxes()

@@ -21,7 +21,7 @@ public sealed class LauncherUpdateService
         var manifest = await LoadManifestAsync(source, key, cancel);
         if (manifest is null || !Version.TryParse(Normalize(manifest.Version), out var remote)) return new LauncherFeed { Message = "No launcher feed found." };
         var currentVersion = CurrentVersion();
-        var available = remote > currentVersion;
+        var available = remote > currentVersion && manifest.Distribution == (ManagedClient.SetupAvailable ? "managed" : "standard");
         var needsManual = available && LauncherUpdateAttempt.NeedsManualRetry(AppContext.BaseDirectory, manifest);
         return new LauncherFeed
         {

@@ -42,9 +42,9 @@ public static class ClientFreeze
 
     public readonly record struct Report(Kind Kind, string Installed, string Body);
 
-    public static Report Inspect(string? ffxiPath)
+    public static Report Inspect(string? ffxiPath, string? vault = null, IReadOnlyDictionary<string, string>? pins = null)
     {
-        var vault = VaultRoot();
+        vault ??= VaultRoot();
         if (vault is null || string.IsNullOrWhiteSpace(ffxiPath) || !Directory.Exists(ffxiPath))
         {
             return new Report(
@@ -56,7 +56,7 @@ public static class ClientFreeze
 
         try
         {
-            new FrozenClientRestore(null).ValidateVault(vault);
+            new FrozenClientRestore(pins).ValidateVault(vault);
         }
         catch (Exception ex)
         {
@@ -74,7 +74,7 @@ public static class ClientFreeze
         }
 
         var region = ClientRegion.Detect(ffxiPath);
-        if (region is GameRegion.Europe or GameRegion.Japan)
+        if (region is GameRegion.EU or GameRegion.JP)
         {
             return new Report(
                 Kind.Blocked,

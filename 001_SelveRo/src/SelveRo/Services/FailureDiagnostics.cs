@@ -11,7 +11,7 @@ public static class FailureDiagnostics
 
     private static string PathFor(string directory) => Path.Combine(directory, "last-failure.json");
 
-    public static void Capture(string action, Exception error, string directory)
+    public static void Capture(string action, Exception? error, string directory)
     {
         if (error == null) return;
         try

@@ -27,6 +27,7 @@ public sealed class PortalClient
     ];
 
     /// <summary>Shared across instances so the session cookie survives panel opens.</summary>
+    public static readonly JsonSerializerOptions Json = new();
     private static readonly CookieContainer Cookies = new();
     private static readonly HttpClient Http = Create();
     private static readonly HttpClient TestServerHttp = CreateTestServerHttp();
@@ -335,7 +336,7 @@ public sealed class PortalClient
     }
 
     private static HttpContent JsonContent(object body)
-        => new StringContent(JsonSerializer.Serialize(body), Encoding.UTF8, "application/json");
+        => new StringContent(JsonSerializer.Serialize(body, Json), Encoding.UTF8, "application/json");
 
     private static async Task EnsureOk(HttpResponseMessage res, CancellationToken cancel)
     {

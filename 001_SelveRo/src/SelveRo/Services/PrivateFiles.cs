@@ -60,7 +60,7 @@ public static class PrivateFiles
 
     public static void Restrict(string path)
     {
-        if (!File.Exists(path)) return;
+        if (!File.Exists(path) || !OperatingSystem.IsWindows()) return;
         try
         {
             using WindowsIdentity identity = WindowsIdentity.GetCurrent();

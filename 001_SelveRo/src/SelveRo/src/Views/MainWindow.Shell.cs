@@ -147,7 +147,8 @@ public partial class MainWindow
             Initial = LoginInitial(character?.Name ?? label),
             IsSelected = login.Id == _selectedLoginId,
             CharId = character?.CharId ?? 0,
-            CanUnstick = character != null && character.CanRescue
+            CanUnstick = character != null && character.CanRescue,
+            CanWarp = character != null && character.CanWarp
         };
     }
 
@@ -223,6 +224,48 @@ public partial class MainWindow
         menu.IsOpen = true;
     }
 
+    private async void Unstick_Click(object sender, RoutedEventArgs e)
+    {
+        if (sender is not FrameworkElement { DataContext: SavedLoginRow row }) return;
+        try
+        {
+            await _portal.RescueAsync(PortalUrl(), row.CharId);
+            SetFooter(row.Label + " was unstuck and sent to Lower Jeuno. Log in again.");
+        }
+        catch (Exception ex)
+        {
+            App.Log("unstick", ex);
+            SetFooter(ex.Message);
+        }
+        await RefreshPortalCharactersAsync();
+    }
+
+    private void Warp_Click(object sender, RoutedEventArgs e)
+    {
+        if (sender is not FrameworkElement { DataContext: SavedLoginRow row } fe) return;
+        var menu = new System.Windows.Controls.ContextMenu { PlacementTarget = fe };
+        foreach (var dest in PortalClient.WarpDests)
+        {
+            var item = new System.Windows.Controls.MenuItem { Header = "Warp to " + dest.Name };
+            item.Click += async (_, _) =>
+            {
+                try
+                {
+                    await _portal.WarpAsync(PortalUrl(), row.CharId, dest.Key);
+                    SetFooter(row.Label + " was warped to " + dest.Name + ".");
+                }
+                catch (Exception ex)
+                {
+                    App.Log("warp", ex);
+                    SetFooter(ex.Message);
+                }
+                await RefreshPortalCharactersAsync();
+            };
+            menu.Items.Add(item);
+        }
+        menu.IsOpen = true;
+    }
+
     private void TogglePassword_Click(object sender, RoutedEventArgs e)
     {
         if (PassBox == null || PassRevealBox == null) return;
@@ -272,6 +315,18 @@ public partial class MainWindow
         var text = v == null ? "SelveRo" : $"SelveRo {v.Major}.{v.Minor}.{v.Build}";
         if (WelcomeVersionLabel != null) WelcomeVersionLabel.Text = text;
         if (HubVersionLabel != null) HubVersionLabel.Text = text;
+    }
+
+    private void PaintMusicButton()
+    {
+        MusicButton.Content = _theme.Muted ? "MUSIC OFF" : "MUSIC ON";
+    }
+
+    private void Music_Click(object sender, RoutedEventArgs e)
+    {
+        _settings.MusicMuted = _theme.Toggle();
+        SaveSettings();
+        PaintMusicButton();
     }
 
     private void AddNewLogin_Click(object sender, RoutedEventArgs e)
@@ -652,6 +707,20 @@ public partial class MainWindow
             if (isUkTrialPlay)
                 TestServerButton.IsEnabled = testButtonWasEnabled;
         }
+    }
+
+    private SavedLogin? LoginForPlay(string username)
+    {
+        return _settings.Logins.FirstOrDefault(x => x.Id == _selectedLoginId &&
+                                                    x.Username.Equals(username, StringComparison.OrdinalIgnoreCase))
+               ?? _settings.Logins.FirstOrDefault(x => x.Username.Equals(username, StringComparison.OrdinalIgnoreCase));
+    }
+
+    /// <summary>Writes the login's display choices into the chosen client before launch; no client folder, nothing to write.</summary>
+    private void ApplyGraphicsToClient(SavedLogin? login)
+    {
+        if (Directory.Exists(ClientPath()))
+            GraphicsService.Apply(_settings, _settings.ClientKind, ClientPath(), login);
     }
 
     private string LauncherFeedUrl()
