@@ -64,6 +64,23 @@ public partial class MainWindow : Window
     private string ClientPath()
         => _settings.ClientKind == "Rennetia" ? _settings.RennetiaPath : _settings.AshitaPath;
 
+    /// <summary>The XIPivot folder set in Settings when it belongs to this client, else the one inside the client folder.</summary>
+    private string? ResolvedPivot()
+        => !string.IsNullOrWhiteSpace(_settings.XiPivotPath) && XiPivotService.MatchesClient(_settings.ClientKind, _settings.XiPivotPath)
+            ? _settings.XiPivotPath
+            : XiPivotService.Find(_settings.ClientKind, ClientPath());
+
+    /// <summary>Updates go into the legendary XIPivot overlay; without XIPivot the error says what to set up.</summary>
+    private string ResolveUpdateDestination(out bool overlay, out string? error)
+    {
+        overlay = true;
+        var pivot = ResolvedPivot();
+        error = pivot == null
+            ? "Install XIPivot first: press Set up Legendary on Play, or Install beside XIPivot on the Addons tab. Updates write Legendary files into its legendary overlay."
+            : null;
+        return pivot == null ? "" : XiPivotService.OverlayDirectory(_settings.ClientKind, pivot);
+    }
+
     /// <summary>Null when cancelled. Services may ask from a worker thread, so the dialog runs on the dispatcher.</summary>
     private string? PickFolder(string title) => Dispatcher.Invoke(() =>
     {

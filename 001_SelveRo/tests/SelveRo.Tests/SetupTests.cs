@@ -38,8 +38,8 @@ public sealed class SetupTests : IDisposable
         Assert.Equal(copy, ManagedClient.Prepare(manifest, root));
 
         Write("retail/FFXi.dll", [9, 9, 9]);
-        var refused = Assert.Throws<IOException>(() => ManagedClient.Prepare(manifest, root));
-        Assert.Contains("FFXi.dll", refused.Message);
+        var refused = Assert.ThrowsAny<Exception>(() => ManagedClient.Prepare(manifest, root));
+        Assert.Contains("Baseline file failed verification: FFXi.dll", refused.Message);
         Assert.Equal([copy], Directory.GetDirectories(root));
     }
 
@@ -72,6 +72,33 @@ public sealed class SetupTests : IDisposable
     }
 
     [Fact]
+    public async Task Setup_of_an_existing_Rennetia_adds_only_what_is_missing_and_returns_the_client_and_XIPivot()
+    {
+        byte[] xiloader = [.. new byte[1024], .. System.Text.Encoding.Unicode.GetBytes("FileVersion\0" + "2.1.2")];
+        var client = Path.GetDirectoryName(Write("rennetia/Rennetia.exe", "mine"u8.ToArray()))!;
+        Write("rennetia/xiloader.exe", xiloader);
+        Write("rennetia/addons/GearSwap/data/mine.lua", "mine"u8.ToArray());
+        byte[] lua = "-- XIPivot"u8.ToArray(), dll = [1, 2];
+        Write("feed/files/xipivot/rennetia/addons/XIPivot/XIPivot.lua", lua);
+        Write("feed/files/xipivot/rennetia/addons/XIPivot/libs/_XIPivot.dll", dll);
+        Write("feed/manifest.json", JsonSerializer.SerializeToUtf8Bytes(new SelveRo.Models.UpdateManifest
+        {
+            Version = "1",
+            Files = [new() { Path = "xipivot/rennetia/addons/XIPivot/XIPivot.lua", Size = lua.Length, Sha256 = Sha(lua) },
+                     new() { Path = "xipivot/rennetia/addons/XIPivot/libs/_XIPivot.dll", Size = dll.Length, Sha256 = Sha(dll) }],
+        }));
+
+        var result = await new ClientSetupService().RunAsync("Rennetia", client, new UpdateService(), Path.Combine(_work, "feed"), null);
+
+        Assert.Equal(client, result.ClientPath);
+        Assert.Equal(Path.Combine(client, "addons", "XIPivot"), result.PivotPath);
+        Assert.Equal(xiloader, File.ReadAllBytes(Path.Combine(client, "pol.exe")));
+        Assert.Equal("mine", File.ReadAllText(Path.Combine(client, "Rennetia.exe")));
+        Assert.Equal("mine", File.ReadAllText(Path.Combine(client, "addons", "GearSwap", "data", "mine.lua")));
+        Assert.True(Directory.Exists(XiPivotService.OverlayDirectory("Rennetia", result.PivotPath)));
+    }
+
+    [Fact]
     public void Preflight_adds_up_each_volume_and_refuses_one_without_room()
     {
         const long gb = 1L << 30;
@@ -97,6 +124,7 @@ public sealed class SetupTests : IDisposable
     }
 
     [Fact]
+    [System.Runtime.Versioning.UnsupportedOSPlatform("windows")] // Rennetia.exe is a shell script here
     public async Task Fresh_Rennetia_first_run_is_awaited_and_a_timeout_names_the_manual_step()
     {
         var exe = Write("rennetia/Rennetia.exe", "#!/bin/sh\ntouch settings.xml\n"u8.ToArray());

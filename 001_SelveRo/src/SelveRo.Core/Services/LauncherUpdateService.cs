@@ -57,6 +57,13 @@ public sealed class LauncherUpdateService
         progress?.Report("Restarting into the new launcher…");
         LauncherUpdateAttempt.Record(AppContext.BaseDirectory, feed.Manifest);
         await StartSwapAsync(extract, AppContext.BaseDirectory, cancel);
+        Shutdown();
+    }
+
+    // Outside the async method, so that the update steps load without WPF (the tests run them on Linux).
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private static void Shutdown()
+    {
         System.Windows.Application.Current.Shutdown();
     }
 

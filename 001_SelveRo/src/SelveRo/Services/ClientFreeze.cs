@@ -436,7 +436,7 @@ public static class ClientFreeze
         return Path.Combine(local, "SelveRo", "restore-september.txt");
     }
 
-    private static bool GameLooksRunning()
+    internal static bool GameLooksRunning()
     {
         string[] names = ["pol", "ffxi", "FFXiMain", "ashita", "Ashita-cli"];
         foreach (var name in names)

@@ -33,11 +33,10 @@ public sealed class ClientSetupService
             await ClientInstallService.EnsureXiloaderAsync(client, progress, ct);
         }
 
+        // InstallAsync also prepares the legendary overlay and enables XIPivot at boot.
         var pivot = await XiPivotService.InstallAsync(kind, client, updates, updateUrl, progress, ct);
+        notes.Add("XIPivot installed. Overlay legendary loads on boot.");
         notes.AddRange(new AddonService().EnsureRequired(kind, client));
-        XiPivotService.PrepareLegendaryOverlay(kind, pivot);
-        XiPivotService.EnableBoot(kind, client);
-        notes.Add("Overlay legendary loads on boot.");
         return new ClientSetupResult { ClientPath = client, PivotPath = pivot, Notes = notes };
     }
 

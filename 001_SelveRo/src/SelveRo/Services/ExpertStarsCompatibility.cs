@@ -1,28 +1,9 @@
-using System.Diagnostics;
-
 namespace SelveRo.Services;
 
 /// <summary>ExpertStars is an Ashita v4 plugin: it loads only into the v4 core that ClientInstallService installs.</summary>
 public static class ExpertStarsCompatibility
 {
-    public static bool GameRunning()
-    {
-        string[] names = ["pol", "ffxi", "FFXiMain", "ashita", "Ashita-cli"];
-        foreach (var name in names)
-        {
-            try
-            {
-                if (Process.GetProcessesByName(name).Length > 0)
-                    return true;
-            }
-            catch
-            {
-                // ignore inaccessible system processes
-            }
-        }
-
-        return false;
-    }
+    public static bool GameRunning() => ClientFreeze.GameLooksRunning();
 
     public static void ValidateCore(string ashitaRoot)
     {

@@ -23,7 +23,7 @@ namespace Launcher.ViewModels
         public CoreViewModel() : base(new Core())
         {
             this.Profiles = this.Model.LoadProfiles();
-            this.SaveCommand = new RelayCommand<Profile>(profile => profile.Save());
+            this.SaveCommand = new RelayCommand<Profile>(this.Save);
             this.Tools = new List<Tool> { new DirectPlay() };
             foreach (var tool in this.Tools)
                 tool.Initialize();
@@ -129,6 +129,12 @@ namespace Launcher.ViewModels
         {
             if (profile != null)
                 this.Model.Launch(profile);
+        }
+
+        void Save(Profile profile)
+        {
+            if (profile != null)
+                profile.Save();
         }
 
         public void ShowHiddenPlugins()

@@ -354,7 +354,7 @@ public partial class MainWindow
     private async Task<bool> PrepareToPlayAsync(object? sender, RoutedEventArgs e)
     {
         ApplyPlayGate();
-        if (_ready.UpdateNeeded && !_ready.CanPlay && !_ready.SetupNeeded)
+        if (!_ready.CanPlay && (_launcherFeed?.UpdateAvailable == true || _ready.UpdateNeeded && !_ready.SetupNeeded))
         {
             Update_Click(sender!, e);
             return false;
