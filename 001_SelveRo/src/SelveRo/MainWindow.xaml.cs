@@ -66,14 +66,37 @@ public partial class MainWindow
 
     private async Task PrepareManagedClientAsync(bool copyExisting = false, bool updateAfterSetup = false)
     {
+        if (await RunSetupAsync("Preparing your separate Legendary game copy…", "managed-setup",
+                (progress, ct) => ManagedSetupService.PrepareAsync(_settings, progress, ct)) && updateAfterSetup)
+            await RefreshUpdateStatusAsync();
+    }
+
+    private async Task RunFullSetupAsync(string? existingClientPath)
+    {
+        await RunSetupAsync("Setting up Legendary…", "setup", async (progress, ct) =>
+        {
+            var result = await _setup.RunAsync(_settings.ClientKind, existingClientPath, _updates, _settings.UpdateUrl, progress, ct);
+            if (_settings.ClientKind == "Rennetia")
+                _settings.RennetiaPath = result.ClientPath;
+            else
+                _settings.AshitaPath = result.ClientPath;
+            _settings.XiPivotPath = result.PivotPath;
+            SetFooter(string.Join(" ", result.Notes));
+        });
+        await RefreshUpdateStatusAsync();
+    }
+
+    /// <summary>Busy, cancellable by closing the window, progress in the footer; true when the step succeeded and was saved.</summary>
+    private async Task<bool> RunSetupAsync(string starting, string logName, Func<IProgress<string>, CancellationToken, Task> step)
+    {
         _lastSetupSucceeded = false;
         _busy = true;
         _setupCancellation = new CancellationTokenSource();
         ApplyPlayGate(_lastFeed);
-        SetFooter("Preparing your separate Legendary game copy…");
+        SetFooter(starting);
         try
         {
-            await ManagedSetupService.PrepareAsync(_settings, new Progress<string>(SetFooter), _setupCancellation.Token);
+            await step(new Progress<string>(SetFooter), _setupCancellation.Token);
             _lastSetupSucceeded = true;
             SaveSettings();
             ApplySettingsToUi();
@@ -81,7 +104,7 @@ public partial class MainWindow
         }
         catch (Exception ex)
         {
-            App.Log("managed-setup", ex);
+            App.Log(logName, ex);
             SetFooter(ex.Message);
             MessageBox.Show(ex.Message, "Legendary setup", MessageBoxButton.OK, MessageBoxImage.Error);
         }
@@ -92,45 +115,7 @@ public partial class MainWindow
             _setupCancellation = null;
             ApplyPlayGate(_lastFeed);
         }
-        if (_lastSetupSucceeded && updateAfterSetup)
-            await RefreshUpdateStatusAsync();
-    }
-
-    private async Task RunFullSetupAsync(string? existingClientPath)
-    {
-        _lastSetupSucceeded = false;
-        _busy = true;
-        _setupCancellation = new CancellationTokenSource();
-        ApplyPlayGate(_lastFeed);
-        SetFooter("Setting up Legendary…");
-        try
-        {
-            var result = await _setup.RunAsync(_settings.ClientKind, existingClientPath, _updates, _settings.UpdateUrl,
-                new Progress<string>(SetFooter), _setupCancellation.Token);
-            if (_settings.ClientKind == "Rennetia")
-                _settings.RennetiaPath = result.ClientPath;
-            else
-                _settings.AshitaPath = result.ClientPath;
-            _settings.XiPivotPath = result.PivotPath;
-            _lastSetupSucceeded = true;
-            SaveSettings();
-            ApplySettingsToUi();
-            ApplyHubChrome();
-            SetFooter(string.Join(" ", result.Notes));
-        }
-        catch (Exception ex)
-        {
-            App.Log("setup", ex);
-            SetFooter(ex.Message);
-            MessageBox.Show(ex.Message, "Legendary setup", MessageBoxButton.OK, MessageBoxImage.Error);
-        }
-        finally
-        {
-            _busy = false;
-            _setupCancellation.Dispose();
-            _setupCancellation = null;
-        }
-        await RefreshUpdateStatusAsync();
+        return _lastSetupSucceeded;
     }
 
     private void ChangeClient_Click(object sender, RoutedEventArgs e)
