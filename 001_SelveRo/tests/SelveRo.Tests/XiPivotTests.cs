@@ -129,7 +129,8 @@ public class XiPivotTests
             if (damage == "empty") Directory.Delete(overlay, true);
             if (damage == "disabled") XiPivotService.SetOverlayEnabled(R, pivot, "legendary", false, false);
             if (damage == "interrupted") Write(Path.Combine(overlay, ".legendary-update/journal.json"), "[]");
-            Assert.True(OverlayHealth.Scan(R, null, client, pivot).Ok); // cached until Invalidate
+            // Cached until Invalidate, unless the overlay folder itself changed (as an update changes it).
+            Assert.Equal(damage == "disabled", OverlayHealth.Scan(R, null, client, pivot).Ok);
             OverlayHealth.Invalidate();
             var report = OverlayHealth.Scan(R, null, client, pivot);
 

@@ -11,7 +11,10 @@ public static class OverlayHealth
 
     public static HealthReport Scan(string clientKind, string? ffxiPath, string? clientPath, string? pivotRoot)
     {
-        var key = string.Join("\n", clientKind, ffxiPath, clientPath, pivotRoot);
+        // An update stages its files in the overlay folder, which changes the folder's write time: a new scan follows.
+        var overlayStamp = string.IsNullOrWhiteSpace(pivotRoot) ? default
+            : Directory.GetLastWriteTimeUtc(XiPivotService.OverlayDirectory(clientKind, pivotRoot));
+        var key = string.Join("\n", clientKind, ffxiPath, clientPath, pivotRoot, overlayStamp.Ticks);
         lock (Gate)
             if (_key == key && _report != null)
                 return _report;
