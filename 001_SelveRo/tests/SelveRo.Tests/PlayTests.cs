@@ -32,12 +32,15 @@ public class PlayTests
         var cli = Script(ashita, "Ashita-cli.exe");
         var loader = Script(ashita, "xiloader.exe");
         var slug = DisplaySettings.Slug(Login);
+        Directory.CreateDirectory(Path.Combine(ashita, "polplugins"));
+        File.WriteAllText(Path.Combine(ashita, "polplugins", "pivot.dll"), "");
 
         LaunchService.Play("Ashita", ashita, null, loader, Command(), slug);
 
         var ini = SimpleIni.Load(Path.Combine(ashita, "config", "boot", "Legendary-main-char.ini"));
         Assert.Equal("--server 127.0.0.1 --user alice --pass pw", ini.Get("ashita.boot", "command"));
         Assert.Equal(loader, ini.Get("ashita.boot", "file"));
+        Assert.Equal("1", ini.Get("ashita.polplugins", "pivot"));
         Assert.Equal(AshitaBootService.LauncherArguments(ashita, slug), StartedWith(cli));
     }
 

@@ -47,9 +47,9 @@ public static class XiPivotService
 
     public static void EnableBoot(string clientKind, string? clientPath)
     {
-        if (string.IsNullOrWhiteSpace(clientPath) || !Directory.Exists(clientPath)) return;
-        new AddonService().SetAutoload(clientKind, clientPath, IsRennetia(clientKind) ? "XIPivot" : "pivot",
-            IsRennetia(clientKind) ? "addon" : "plugin", true);
+        // Ashita loads pivot from the boot profile's [ashita.polplugins] (AshitaBootService.WriteLegendaryProfile).
+        if (!IsRennetia(clientKind) || string.IsNullOrWhiteSpace(clientPath) || !Directory.Exists(clientPath)) return;
+        new AddonService().SetAutoload(clientKind, clientPath, "XIPivot", "addon", true);
     }
 
     /// <summary>Writes the DATs packaged next to the launcher (packaged/dats/ROM…) into the legendary overlay.</summary>
