@@ -85,7 +85,7 @@ public static class AshitaBootService
         ini.Set("ashita.boot", "gamemodule", "ffximain.dll");
         ini.Set("ashita.boot", "script", "default.txt");
         // Ashita v4 loads only the PlayOnline plugins listed here: XIPivot, and Sandbox for the prepared game copy.
-        if (File.Exists(Path.Combine(ashitaPath, "polplugins", "pivot.dll"))) ini.Set("ashita.polplugins", "pivot", "1");
+        if (XiPivotService.MatchesClient("Ashita", ashitaPath)) ini.Set("ashita.polplugins", "pivot", "1");
         if (File.Exists(ManagedClient.ManifestPath)) ini.Set("ashita.polplugins", "sandbox", "1");
         ini.Save(path);
     }
