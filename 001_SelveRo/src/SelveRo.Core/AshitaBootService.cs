@@ -1,4 +1,5 @@
 using System.IO;
+using System.Text.RegularExpressions;
 
 namespace SelveRo.Services;
 
@@ -131,8 +132,9 @@ public static class AshitaBootService
 
     public static string BuildXiloaderCommand(string serverHost, string username, string password, bool hairpin)
     {
+        // Windows argument rules: a quote is escaped, and the backslashes before it or before the closing quote are doubled.
         static string Arg(string value) => value.Length > 0 && !value.Any(c => char.IsWhiteSpace(c) || c == '"')
-            ? value : "\"" + value.Replace("\"", "\\\"") + "\"";
+            ? value : "\"" + Regex.Replace(value, @"(\\*)(""|\z)", m => m.Groups[1].Value + m.Groups[1].Value + (m.Groups[2].Length > 0 ? "\\\"" : "")) + "\"";
         var command = $"--server {Arg(serverHost.Trim())} --user {Arg(username.Trim())} --pass {Arg(password)}";
         return hairpin ? command + " --hairpin" : command;
     }

@@ -1,3 +1,5 @@
+using System;
+using System.Threading;
 using System.Threading.Tasks;
 using Launcher;
 using Xunit;
@@ -8,14 +10,14 @@ public sealed class ToolTests
 {
     sealed class Switch : Tool
     {
-        public bool Valid = true, On, Stuck;
+        public bool Valid = true, On, Stuck, Broken;
 
         public override string Name => "Switch";
         public override string Description => "A switch.";
         public override Task InitializeTool() => Task.CompletedTask;
         public override bool CheckValid() => this.Valid;
         public override bool CheckActive() => this.On;
-        public override Task Activate() => Task.FromResult(this.On = !this.Stuck);
+        public override Task Activate() => this.Broken ? throw new InvalidOperationException("dism failed") : Task.FromResult(this.On = !this.Stuck);
         public override Task Deactivate() => Task.FromResult(this.On = false);
     }
 
@@ -33,6 +35,31 @@ public sealed class ToolTests
         tool.Stuck = true;
         tool.IsActive = true;
         Assert.False(tool.IsActive);
+    }
+
+    /// <summary>Like the window's dispatcher: what an async void step throws is posted here, where App shows it.</summary>
+    sealed class Dispatcher : SynchronizationContext
+    {
+        public Exception Shown;
+
+        public override void Post(SendOrPostCallback d, object state)
+        {
+            try { d(state); } catch (Exception e) { this.Shown = e; }
+        }
+    }
+
+    [Fact]
+    public void A_failing_step_ends_the_work_reads_the_state_again_and_reaches_the_app()
+    {
+        var app = new Dispatcher();
+        SynchronizationContext.SetSynchronizationContext(app);
+        var tool = new Switch { Broken = true };
+        tool.Initialize();
+
+        tool.IsActive = true;
+
+        Assert.IsType<InvalidOperationException>(app.Shown);
+        Assert.False(tool.IsWorking || tool.IsActive);
     }
 
     [Fact]

@@ -358,6 +358,8 @@ public sealed class AddonService
             foreach (var file in paths)
             {
                 var id = Path.GetFileNameWithoutExtension(file);
+                if (skipIds.Contains(id, StringComparer.OrdinalIgnoreCase))
+                    continue;
                 var autoload = IsAutoload(clientKind, clientPath, id, kind);
                 yield return CommunityRow(id, kind, Path.GetDirectoryName(file) ?? root, autoload);
             }

@@ -38,7 +38,7 @@ internal static class FileReplace
         {
             try { File.Copy(source, dest, overwrite: true); return; }
             catch (UnauthorizedAccessException denied) { throw new InvalidOperationException("Windows denied access to " + Path.GetFileName(dest) + ". The game folder is protected, so the launcher has to ask for permission.", denied); }
-            catch (IOException io) { last = io; Thread.Sleep(160 * (attempt + 1)); }
+            catch (IOException io) when (io is not (FileNotFoundException or DirectoryNotFoundException)) { last = io; Thread.Sleep(160 * (attempt + 1)); }
         }
         throw new InvalidOperationException(Explain(dest), last);
     }

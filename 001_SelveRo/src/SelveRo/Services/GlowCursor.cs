@@ -54,7 +54,8 @@ public static class GlowCursor
         rtb.Render(visual);
         rtb.Freeze();
         var bgra = new byte[size * size * 4];
-        rtb.CopyPixels(bgra, stride: size * 4, offset: 0);
+        // The render is premultiplied; a .cur's 32-bit pixels carry straight alpha.
+        new FormatConvertedBitmap(rtb, PixelFormats.Bgra32, null, 0).CopyPixels(bgra, stride: size * 4, offset: 0);
         _keepAlive = PackCur(bgra, size, hotX: 11, hotY: 8);
         return new Cursor(_keepAlive);
     }

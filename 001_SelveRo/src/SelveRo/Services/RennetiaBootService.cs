@@ -16,7 +16,7 @@ public static class RennetiaBootService
         else doc.AppendChild(doc.CreateXmlDeclaration("1.0", "utf-8", null));
 
         var root = doc.DocumentElement;
-        if (root == null || root.Name != "settings") { root = doc.CreateElement("settings"); doc.AppendChild(root); }
+        if (root == null) { root = doc.CreateElement("settings"); doc.AppendChild(root); }
 
         XmlElement profile = null;
         foreach (XmlNode n in root.ChildNodes)
@@ -43,7 +43,7 @@ public static class RennetiaBootService
         else doc.AppendChild(doc.CreateXmlDeclaration("1.0", "utf-8", null));
 
         var root = doc.DocumentElement;
-        if (root == null || root.Name != "settings") { root = doc.CreateElement("settings"); doc.AppendChild(root); }
+        if (root == null) { root = doc.CreateElement("settings"); doc.AppendChild(root); }
 
         XmlElement profile = null;
         foreach (XmlNode n in root.ChildNodes)

@@ -46,7 +46,6 @@ public sealed class UiSounds
             _lastPing = DateTime.UtcNow;
             Play(_ping);
         };
-        window.AddHandler(Button.ClickEvent, new RoutedEventHandler((_, _) => Play(_click)), true);
         window.AddHandler(Button.ClickEvent, new RoutedEventHandler((_, _) => Play(_click)), handledEventsToo: true);
     }
 

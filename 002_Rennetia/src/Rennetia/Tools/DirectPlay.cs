@@ -40,7 +40,8 @@ namespace Launcher
         public override bool CheckActive()
         {
             using (var searcher = new ManagementObjectSearcher("SELECT InstallState FROM Win32_OptionalFeature WHERE Name = 'DirectPlay'"))
-                return searcher.Get().Cast<ManagementObject>().Any(feature => Convert.ToUInt32(feature["InstallState"]) == 1);
+            using (var features = searcher.Get())
+                return features.Cast<ManagementObject>().Any(feature => { using (feature) return Convert.ToUInt32(feature["InstallState"]) == 1; });
         }
 
         public override Task Activate()

@@ -78,10 +78,16 @@ namespace Launcher
         async Task Wrap(Func<Task> action)
         {
             this.IsWorking = true;
-            await action.Invoke();
-            this.Active = this.IsValid && this.CheckActive();
-            this.NotifyPropertyChanged("IsActive");
-            this.IsWorking = false;
+            try
+            {
+                await action.Invoke();
+            }
+            finally
+            {
+                this.Active = this.IsValid && this.CheckActive();
+                this.NotifyPropertyChanged("IsActive");
+                this.IsWorking = false;
+            }
         }
 
         public abstract Task InitializeTool();

@@ -31,7 +31,8 @@ namespace Launcher.Views
         {
             if (key != KonamiCode[this.CodeIndex])
             {
-                this.CodeIndex = 0;
+                // The mismatching key may itself start the code again; a third Up still leaves Up, Up entered.
+                this.CodeIndex = key != KonamiCode[0] ? 0 : this.CodeIndex == 2 ? 2 : 1;
                 return;
             }
 

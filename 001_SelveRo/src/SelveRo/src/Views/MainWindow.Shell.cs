@@ -492,13 +492,13 @@ public partial class MainWindow
         return true;
     }
 
-    private string ResolveBootLoader()
+    private async Task<string> ResolveBootLoader()
     {
         var rennetia = string.Equals(_settings.ClientKind, "Rennetia", StringComparison.OrdinalIgnoreCase);
         var dest = rennetia ? _settings.RennetiaPath : _settings.AshitaPath;
         if (!string.IsNullOrWhiteSpace(dest) && Directory.Exists(dest))
         {
-            var npc = Task.Run(() =>
+            var npc = await Task.Run(() =>
             {
                 var d = dest!;
                 var setup = rennetia && (ManagedClient.SetupAvailable ||
@@ -511,7 +511,7 @@ public partial class MainWindow
                         managedAsh)
                     .GetAwaiter()
                     .GetResult();
-            }).GetAwaiter().GetResult();
+            });
             return npc;
         }
 
@@ -620,7 +620,7 @@ public partial class MainWindow
 
         try
         {
-        var xiloader = ResolveBootLoader();
+        var xiloader = await ResolveBootLoader();
         if (string.IsNullOrWhiteSpace(xiloader) || !File.Exists(xiloader))
         {
             MessageBox.Show(
