@@ -205,7 +205,7 @@ public partial class MainWindow : Window
                     .FirstOrDefault(e => e.Id.Equals(row.Id, StringComparison.OrdinalIgnoreCase));
                 if (entry is { Source: "rennetia-lua" or "github" })
                 {
-                    var wp = new Progress<string>(line =>
+                    var progress = new Progress<string>(line =>
                     {
                         SetFooter(line);
                         OnUi(() =>
@@ -218,7 +218,7 @@ public partial class MainWindow : Window
                         _settings.ClientKind,
                         clientPath,
                         entry,
-                        wp);
+                        progress);
                     SetFooter(message);
                     OnUi(() =>
                     {
@@ -314,9 +314,9 @@ public partial class MainWindow : Window
         Services.UpdateCheckResult? feed = null;
         try
         {
-            var destination = ResolveUpdateDestination(out var fromScan, out _);
-            if (!string.IsNullOrWhiteSpace(destination) || fromScan)
-                feed = await _updates.CheckAsync(_settings.UpdateUrl, destination, fromScan);
+            var destination = ResolveUpdateDestination(out var overlay, out _);
+            if (!string.IsNullOrWhiteSpace(destination) || overlay)
+                feed = await _updates.CheckAsync(_settings.UpdateUrl, destination, overlay);
         }
         catch (Exception ex)
         {

@@ -492,27 +492,25 @@ public partial class MainWindow
         return true;
     }
 
-    private async Task<string> ResolveBootLoader()
+    private async Task<string> ResolveBootLoaderAsync()
     {
         var rennetia = string.Equals(_settings.ClientKind, "Rennetia", StringComparison.OrdinalIgnoreCase);
         var dest = rennetia ? _settings.RennetiaPath : _settings.AshitaPath;
         if (!string.IsNullOrWhiteSpace(dest) && Directory.Exists(dest))
         {
-            var npc = await Task.Run(() =>
+            return await Task.Run(() =>
             {
-                var d = dest!;
-                var setup = rennetia && (ManagedClient.SetupAvailable ||
+                var managedRennetia = rennetia && (ManagedClient.SetupAvailable ||
                                          ManagedRennetia.IsManaged(_settings.FfxiPath));
-                var managedAsh = !rennetia && (ManagedClient.SetupAvailable ||
+                var managedAshita = !rennetia && (ManagedClient.SetupAvailable ||
                                                ManagedRennetia.IsManaged(_settings.FfxiPath));
                 return ClientInstallService
-                    .EnsureXiloaderAsync(d, null, default,
-                        setup,
-                        managedAsh)
+                    .EnsureXiloaderAsync(dest, null, default,
+                        managedRennetia,
+                        managedAshita)
                     .GetAwaiter()
                     .GetResult();
             });
-            return npc;
         }
 
         var fallback =
@@ -620,7 +618,7 @@ public partial class MainWindow
 
         try
         {
-        var xiloader = await ResolveBootLoader();
+        var xiloader = await ResolveBootLoaderAsync();
         if (string.IsNullOrWhiteSpace(xiloader) || !File.Exists(xiloader))
         {
             MessageBox.Show(
@@ -675,7 +673,7 @@ public partial class MainWindow
         else
             ApplyGraphicsToClient(login);
 
-        var bootPassword = SelveRo.Services.AshitaBootService.BuildXiloaderCommand(
+        var xiloaderCommand = SelveRo.Services.AshitaBootService.BuildXiloaderCommand(
             serverHost, username, password, _settings.Hairpin);
 
         var slug = login == null ? null : DisplaySettings.Slug(login);
@@ -684,7 +682,7 @@ public partial class MainWindow
             _settings.AshitaPath,
             clientPath,
             xiloader,
-            bootPassword,
+            xiloaderCommand,
             slug,
             _settings.FfxiPath);
         if (!_settings.HasPlayed)
@@ -745,8 +743,7 @@ public partial class MainWindow
             return;
         try
         {
-            var feed = await _launcherUpdates.CheckAsync(LauncherFeedUrl(), LauncherFeedKey());
-            _launcherFeed = feed;
+            _launcherFeed = await _launcherUpdates.CheckAsync(LauncherFeedUrl(), LauncherFeedKey());
             ApplyPlayGate();
             if (applyIfReady && _launcherFeed.UpdateAvailable && _launcherFeed.AutomaticUpdateAllowed && !_busy &&
                 !_clientChoiceInProgress &&

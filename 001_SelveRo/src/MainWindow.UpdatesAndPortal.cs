@@ -262,8 +262,7 @@ public partial class MainWindow : Window
                         _settings.FfxiPath, progress).ConfigureAwait(true);
                     if (before.Kind == ClientFreeze.Kind.NeedsRestore)
                     {
-                        var afterRestore = ClientFreeze.Inspect(_settings.FfxiPath);
-                        if (afterRestore.Kind == ClientFreeze.Kind.NeedsRestore)
+                        if (ClientFreeze.Inspect(_settings.FfxiPath).Kind == ClientFreeze.Kind.NeedsRestore)
                             throw new InvalidOperationException(
                                 "The three game DLLs still do not match September. " +
                                 "Press UPDATE again and choose Yes when Windows asks.");
@@ -580,14 +579,14 @@ public partial class MainWindow : Window
         _busy = true;
         try
         {
-            var overlay = _settings.ScreenWidth <= 0 || _settings.ScreenHeight <= 0 ||
+            var widescreen = _settings.ScreenWidth <= 0 || _settings.ScreenHeight <= 0 ||
                           _settings.ScreenWidth > _settings.ScreenHeight * 1.4;
             var progress = new Progress<string>(text => SetOverlayStatus(text));
             await OverlayPackService.InstallAsync(
                     _settings.ClientKind,
                     pivot,
                     row.Id,
-                    overlay,
+                    widescreen,
                     _updates,
                     _settings.UpdateUrl,
                     progress,
@@ -741,10 +740,9 @@ public partial class MainWindow : Window
         OnUi(() =>
         {
             if (HubServerStatus == null) return;
-            var color = status.Reachable
+            HubServerStatus.Foreground = status.Reachable
                 ? (System.Windows.Media.Brush)FindResource("Ok")
                 : (System.Windows.Media.Brush)FindResource("Danger");
-            HubServerStatus.Foreground = color;
             HubServerStatus.Text = status.Reachable
                 ? $"Online  ·  {status.Online}"
                 : status.Headline;

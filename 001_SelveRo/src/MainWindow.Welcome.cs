@@ -218,7 +218,7 @@ public partial class MainWindow : Window
         HubTitle.Text = isRennetia ? "Rennetia" : ashitaVersionLabel;
         ClientPathLabel.Text = isRennetia ? "RENNETIA" : ashitaVersionLabel.ToUpperInvariant();
 
-        ((UIElement)XiPivotRow).Visibility = Visibility.Visible;
+        XiPivotRow.Visibility = Visibility.Visible;
 
         AddonsIntro.Text = isRennetia
             ? "Set up Legendary on Play installs XIPivot, names, Augment Trade, and Augment Browser. GearSwap is optional here."
@@ -251,7 +251,7 @@ public partial class MainWindow : Window
         if (string.IsNullOrWhiteSpace(_settings.PortalUrl))
             _settings.PortalUrl = "https://portal.game-server.example";
         if (string.IsNullOrWhiteSpace(_settings.LauncherUpdateUrl))
-            _settings.LauncherUpdateUrl = "https://portal.game-server.example".TrimEnd('/') + "/launcher";
+            _settings.LauncherUpdateUrl = "https://portal.game-server.example/launcher";
         if (string.IsNullOrWhiteSpace(_settings.LauncherUpdateKey))
             _settings.LauncherUpdateKey = "selvero-feed";
         RefreshSetupPaths();
@@ -289,7 +289,7 @@ public partial class MainWindow : Window
         if (string.IsNullOrWhiteSpace(_settings.PortalUrl))
             _settings.PortalUrl = "https://portal.game-server.example";
         if (string.IsNullOrWhiteSpace(_settings.LauncherUpdateUrl))
-            _settings.LauncherUpdateUrl = "https://portal.game-server.example".TrimEnd('/') + "/launcher";
+            _settings.LauncherUpdateUrl = "https://portal.game-server.example/launcher";
         if (string.IsNullOrWhiteSpace(_settings.LauncherUpdateKey))
             _settings.LauncherUpdateKey = "selvero-feed";
     }
@@ -327,13 +327,13 @@ public partial class MainWindow : Window
             if (ManageClientBox != null)
             {
                 ManageClientBox.IsChecked = _settings.ManageMyOwnClient;
-                ((UIElement)ManageClientBox).Visibility = (_ready.CanPlay || _settings.HasPlayed)
+                ManageClientBox.Visibility = (_ready.CanPlay || _settings.HasPlayed)
                     ? Visibility.Visible : Visibility.Collapsed;
             }
             if (SettingsManageClientBox != null)
             {
                 SettingsManageClientBox.IsChecked = _settings.ManageMyOwnClient;
-                ((UIElement)SettingsManageClientBox).IsEnabled = _ready.CanPlay || _settings.HasPlayed;
+                SettingsManageClientBox.IsEnabled = _ready.CanPlay || _settings.HasPlayed;
             }
         }
         finally
@@ -462,13 +462,13 @@ public partial class MainWindow : Window
         ClientChoiceBody.Text = kind == "Rennetia"
             ? "A fresh install lives under Legendary and gets XIPivot, names, and addons. Use your existing folder if you already play with Rennetia — we only fill what is missing."
             : "A fresh install lives under Legendary. Use your existing Ashita folder if you already have one — we only fill what is missing.";
-        ((ContentControl)ClientChoiceFresh).Content = kind == "Rennetia" ? "INSTALL A FRESH LEGENDARY RENNETIA" : "INSTALL A FRESH LEGENDARY ASHITA";
-        ((ContentControl)ClientChoiceExisting).Content = kind == "Rennetia" ? "USE THE RENNETIA I ALREADY HAVE" : "USE THE ASHITA I ALREADY HAVE";
-        ((UIElement)ClientChoiceOverlay).Visibility = Visibility.Visible;
+        ClientChoiceFresh.Content = kind == "Rennetia" ? "INSTALL A FRESH LEGENDARY RENNETIA" : "INSTALL A FRESH LEGENDARY ASHITA";
+        ClientChoiceExisting.Content = kind == "Rennetia" ? "USE THE RENNETIA I ALREADY HAVE" : "USE THE ASHITA I ALREADY HAVE";
+        ClientChoiceOverlay.Visibility = Visibility.Visible;
     }
 
     private void ClientChoiceBack_Click(object sender, RoutedEventArgs e) =>
-        ((UIElement)ClientChoiceOverlay).Visibility = Visibility.Collapsed;
+        ClientChoiceOverlay.Visibility = Visibility.Collapsed;
 
     private void ClientChoiceFresh_Click(object sender, RoutedEventArgs e) => _ = FinishClientChoiceAsync(fresh: true);
 

@@ -637,8 +637,7 @@ public partial class MainWindow
     {
         try
         {
-            var path = ClientPath();
-            _addonRows = _addons.List(_settings.ClientKind, path).ToList();
+            _addonRows = _addons.List(_settings.ClientKind, ClientPath()).ToList();
             var selected = AddonFilterBox.SelectedItem as string ?? "All";
             AddonFilterBox.Items.Clear();
             AddonFilterBox.Items.Add("All");
