@@ -396,22 +396,22 @@ public sealed class AddonCatalog
     {
         var list = new List<CatalogEntry>
         {
-            Plugin("Rennetia", "Required. Recolors the real Job Master stars red when that job is also Expert. Loads with Rennetia and cannot be turned off."),
-            Flow("Rennetia"),
-            W("legendary", "Legendary names", "GearSwap names plus Unbound Memory /ma support. Required on Rennetia. Reload with //lua r legendary after an update.", "Legendary", packaged: true, recommended: true, official: true),
-            W("augment_browser", "Augment Browser", "Catalog of Legendary augments: catalyst item, roll, and farm mob. Toggle with //ab.", "Legendary", packaged: true, recommended: true, official: true),
-            W("augment_trade", "Augment Trade", "Clickable Arcane Augmenter bank + inventory. Toggle with //at after it is loaded.", "Legendary", packaged: true, recommended: true, official: true),
-            Plugin("Ashita", "Required Ashita v4 plugin. Recolors the real Job Master stars red when that job is also Expert. Loads with Ashita and cannot be turned off."),
-            Flow("Ashita"),
-            P("Ashita", "legendary", "Legendary", "Turns /ma into an Unbound Memory cast while that ability is open.", "Legendary", recommended: true, official: true),
-            P("Ashita", "augment_trade", "Augment Trade", "Clickable Arcane Augmenter bank + inventory. In game: /at", "Legendary", recommended: true, official: true),
-            P("Ashita", "augment_browser", "Augment Browser", "Catalog of Legendary augments: catalyst item, roll, and farm mob. Toggle with /ab.", "Legendary", recommended: true, official: true),
-            W("XIPivot", "XIPivot", "Legendary DAT overlay. Use Install on the Play tab — overlay name legendary loads on boot.", "Legendary", packaged: true, recommended: true, official: true),
-            A("legendary-dats", "Legendary client names", "Ashita reads the legendary overlay DATs after you Install XIPivot and press Update. No extra name addon.", "Legendary", official: true),
+            ExpertStarsEntry("Rennetia", "Required. Recolors the real Job Master stars red when that job is also Expert. Loads with Rennetia and cannot be turned off."),
+            PacketFlowEntry("Rennetia"),
+            RennetiaAddon("legendary", "Legendary names", "GearSwap names plus Unbound Memory /ma support. Required on Rennetia. Reload with //lua r legendary after an update.", "Legendary", packaged: true, recommended: true, official: true),
+            RennetiaAddon("augment_browser", "Augment Browser", "Catalog of Legendary augments: catalyst item, roll, and farm mob. Toggle with //ab.", "Legendary", packaged: true, recommended: true, official: true),
+            RennetiaAddon("augment_trade", "Augment Trade", "Clickable Arcane Augmenter bank + inventory. Toggle with //at after it is loaded.", "Legendary", packaged: true, recommended: true, official: true),
+            ExpertStarsEntry("Ashita", "Required Ashita v4 plugin. Recolors the real Job Master stars red when that job is also Expert. Loads with Ashita and cannot be turned off."),
+            PacketFlowEntry("Ashita"),
+            PackagedAddon("Ashita", "legendary", "Legendary", "Turns /ma into an Unbound Memory cast while that ability is open.", "Legendary", recommended: true, official: true),
+            PackagedAddon("Ashita", "augment_trade", "Augment Trade", "Clickable Arcane Augmenter bank + inventory. In game: /at", "Legendary", recommended: true, official: true),
+            PackagedAddon("Ashita", "augment_browser", "Augment Browser", "Catalog of Legendary augments: catalyst item, roll, and farm mob. Toggle with /ab.", "Legendary", recommended: true, official: true),
+            RennetiaAddon("XIPivot", "XIPivot", "Legendary DAT overlay. Use Install on the Play tab — overlay name legendary loads on boot.", "Legendary", packaged: true, recommended: true, official: true),
+            AshitaAddon("legendary-dats", "Legendary client names", "Ashita reads the legendary overlay DATs after you Install XIPivot and press Update. No extra name addon.", "Legendary", official: true),
         };
 
         foreach (var (id, title, summary, category, recommended) in RennetiaOfficial)
-            list.Add(W(id, title, summary, category, recommended: recommended));
+            list.Add(RennetiaAddon(id, title, summary, category, recommended: recommended));
 
         foreach (var (id, title, summary, category, repo, branch, recommended) in AshitaCommunity)
         {
@@ -433,7 +433,7 @@ public sealed class AddonCatalog
         return list.ToArray();
     }
 
-    private static CatalogEntry Flow(string client) => new()
+    private static CatalogEntry PacketFlowEntry(string client) => new()
     {
         Id = "PacketFlow",
         Title = "PacketFlow",
@@ -446,7 +446,7 @@ public sealed class AddonCatalog
         Official = true,
     };
 
-    private static CatalogEntry Plugin(string client, string summary) => new()
+    private static CatalogEntry ExpertStarsEntry(string client, string summary) => new()
     {
         Id = "ExpertStars",
         Title = "Expert stars",
@@ -459,7 +459,7 @@ public sealed class AddonCatalog
         Official = true,
     };
 
-    private static CatalogEntry W(
+    private static CatalogEntry RennetiaAddon(
         string id,
         string title,
         string summary,
@@ -480,7 +480,7 @@ public sealed class AddonCatalog
             Official = official,
         };
 
-    private static CatalogEntry P(
+    private static CatalogEntry PackagedAddon(
         string client,
         string id,
         string title,
@@ -501,7 +501,7 @@ public sealed class AddonCatalog
             Official = official,
         };
 
-    private static CatalogEntry A(
+    private static CatalogEntry AshitaAddon(
         string id,
         string title,
         string summary,

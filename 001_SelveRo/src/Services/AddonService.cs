@@ -187,11 +187,11 @@ public sealed class AddonService
             return;
         }
 
-        var ashita = EnsureFile(Path.Combine(clientPath!, "scripts", "default.txt"));
+        var defaultScript = EnsureFile(Path.Combine(clientPath!, "scripts", "default.txt"));
         var addonLine = string.Equals(kind, "plugin", StringComparison.OrdinalIgnoreCase)
             ? $"/load {id}"
             : $"/addon load {id}";
-        ToggleLine(ashita, AshitaLoadPattern(id, kind), addonLine, enabled);
+        ToggleLine(defaultScript, AshitaLoadPattern(id, kind), addonLine, enabled);
     }
 
     public static void OpenFolder(string? path)
@@ -249,17 +249,17 @@ public sealed class AddonService
     private static AddonRow XiPivotRow(string clientKind, string? clientPath)
     {
         var pivot = XiPivotService.Find(clientKind, clientPath);
-        var on = pivot is not null;
+        var installed = pivot is not null;
         return new AddonRow
         {
             Id = "XIPivot",
             Title = "XIPivot",
             Summary = "Legendary-configured DAT overlay. Install from here or the Play tab. Overlay name legendary loads on boot.",
             Kind = string.Equals(clientKind, "Ashita", StringComparison.OrdinalIgnoreCase) ? "plugin" : "addon",
-            Status = on ? "Installed · legendary on boot" : "Not installed",
-            PrimaryLabel = on ? "Reinstall" : "Install",
+            Status = installed ? "Installed · legendary on boot" : "Not installed",
+            PrimaryLabel = installed ? "Reinstall" : "Install",
             ShowPrimary = !string.IsNullOrWhiteSpace(clientPath),
-            ShowOpen = on,
+            ShowOpen = installed,
             Folder = pivot is null ? ""
                 : string.Equals(clientKind, "Ashita", StringComparison.OrdinalIgnoreCase)
                     ? Path.Combine(pivot, "polplugins")
@@ -280,8 +280,8 @@ public sealed class AddonService
             installed = LooksInstalled(Path.Combine(clientPath ?? "", "addons", "relaunch"), "relaunch");
 
         var autoload = installed && IsAutoload(clientKind, clientPath ?? "", entry.Id, entry.Kind);
-        var packaged = entry.Source is "packaged" or "rennetia-lua" or "github";
-        var canInstall = packaged && (entry.Source != "packaged" || FindPackaged(clientKind, entry.Id) is not null);
+        var hasSource = entry.Source is "packaged" or "rennetia-lua" or "github";
+        var canInstall = hasSource && (entry.Source != "packaged" || FindPackaged(clientKind, entry.Id) is not null);
         string status;
         string label;
         var primary = false;

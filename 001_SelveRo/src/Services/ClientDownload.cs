@@ -40,7 +40,7 @@ public static class ClientDownload
         using var http = new HttpClient(handler) { Timeout = TimeSpan.FromMinutes(30) };
         var release = JsonSerializer.Deserialize<ClientRelease>(await LoadPinnedManifestAsync(http, url, source.ManifestSha256, cache, ct))
             ?? throw new IOException("Invalid release manifest.");
-        if (release.Schema != 1 || release.Region != "US" || release.Version != "30260904_1" || release.Files is null
+        if (release.Schema != 1 || release.Region != "US" || release.Version != ClientFreeze.TargetVersion || release.Files is null
             || release.Files.Count == 0 || release.Files.Count > 100_000)
             throw new IOException("This release is not a supported verified English baseline.");
         var paths = new HashSet<string>(StringComparer.OrdinalIgnoreCase);

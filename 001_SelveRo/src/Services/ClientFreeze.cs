@@ -4,9 +4,6 @@ using System.Security.Cryptography;
 using System.Security.Principal;
 using System.Text.RegularExpressions;
 
-using FileMode = System.IO.FileMode;
-using FileShare = System.IO.FileShare;
-
 namespace SelveRo.Services;
 
 /// <summary>Installs or restores the verified September 2026 client DLLs without touching game data.</summary>
@@ -91,7 +88,7 @@ public static class ClientFreeze
                 Kind.Older,
                 "",
                 "This folder has no FFXI patch version. Contact support to establish a verified "
-                + $"matching client installation before repairing it.");
+                + "matching client installation before repairing it.");
         }
 
         var compare = CompareVersions(installed, TargetVersion);
@@ -117,9 +114,9 @@ public static class ClientFreeze
                 + "downgrade. Contact Legendary support; Update will not replace its DLLs.");
         }
 
-        var body = "The September game DLLs need repair. Close all game windows, "
-                   + "then press Update.";
-        return new Report(Kind.NeedsRestore, installed, body);
+        return new Report(Kind.NeedsRestore, installed,
+            "The September game DLLs need repair. Close all game windows, "
+            + "then press Update.");
     }
 
     public static async Task<string> RestoreAsync(
@@ -404,8 +401,7 @@ public static class ClientFreeze
     private static bool IsAdministrator()
     {
         using var identity = WindowsIdentity.GetCurrent();
-        var principal = new WindowsPrincipal(identity);
-        return principal.IsInRole(WindowsBuiltInRole.Administrator);
+        return new WindowsPrincipal(identity).IsInRole(WindowsBuiltInRole.Administrator);
     }
 
     private static bool CanWriteFile(string path)
@@ -432,8 +428,8 @@ public static class ClientFreeze
 
     private static string ResultPath()
     {
-        var local = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
-        return Path.Combine(local, "SelveRo", "restore-september.txt");
+        var appData = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
+        return Path.Combine(appData, "SelveRo", "restore-september.txt");
     }
 
     internal static bool GameLooksRunning()

@@ -4,7 +4,6 @@ using System.Net.Http;
 using System.Text;
 using System.Threading;
 using System.Windows;
-using FileMode = System.IO.FileMode;
 
 namespace SelveRo.Services;
 
@@ -163,10 +162,10 @@ public static class ClientInstallService
             var bytes = File.ReadAllBytes(path);
             var key = Encoding.Unicode.GetBytes("FileVersion");
             var versionPrefix = Encoding.Unicode.GetBytes("2.1.");
-            var key0 = IndexOf(bytes, key);
-            if (key0 < 0) return false;
-            var inspectLength = Math.Min(80, bytes.Length - key0);
-            return IndexOf(bytes, versionPrefix, key0, inspectLength) >= 0;
+            var keyIndex = IndexOf(bytes, key);
+            if (keyIndex < 0) return false;
+            var inspectLength = Math.Min(80, bytes.Length - keyIndex);
+            return IndexOf(bytes, versionPrefix, keyIndex, inspectLength) >= 0;
         }
         catch (IOException)
         {

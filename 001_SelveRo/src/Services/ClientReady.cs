@@ -16,9 +16,9 @@ public static class ClientReady
         string? pivotRoot,
         UpdateCheckResult? feed)
     {
-        string? managed = ManagedLaunchPolicy.Issue(clientKind, ffxiPath, clientPath);
-        if (managed is not null)
-            return Block("Local client setup is not ready.", managed, "Local setup needed", managed, setup: true);
+        string? managedIssue = ManagedLaunchPolicy.Issue(clientKind, ffxiPath, clientPath);
+        if (managedIssue is not null)
+            return Block("Local client setup is not ready.", managedIssue, "Local setup needed", managedIssue, setup: true);
 
         string client = string.Equals(clientKind, Constants.RennetiaClient, StringComparison.OrdinalIgnoreCase)
             ? Constants.RennetiaClient : Constants.AshitaClient;
@@ -83,7 +83,7 @@ public static class ClientReady
                 health.CanRepair ? "Press Fix. Play is blocked until those overlay files are cleared." : health.Headline);
 
         // Only files that differ from the verified release are actionable.
-        int pending = feed?.Manifest is { } manifest ? feed.PendingFiles
+        int pending = feed?.Manifest is not null ? feed.PendingFiles
             : XiPivotService.CountPendingOverlayFiles(clientKind, pivotRoot, ffxiPath);
 
         if (pending > 0)
@@ -98,14 +98,14 @@ public static class ClientReady
             };
 
         var version = feed?.Manifest?.Version;
-        string region2 = PathFinder.FfxiRegionLabel(ffxiPath);
+        string regionLabel = PathFinder.FfxiRegionLabel(ffxiPath);
         return new ClientReadyStatus
         {
             CanPlay = true,
             Title = "You are ready.",
             Body = client + " and the Legendary overlay are set. Enter your account and press Play.",
-            VersionLabel = string.IsNullOrWhiteSpace(version) ? "Ready  ·  " + region2
-                : "Up to date  ·  " + version + "  ·  " + region2
+            VersionLabel = string.IsNullOrWhiteSpace(version) ? "Ready  ·  " + regionLabel
+                : "Up to date  ·  " + version + "  ·  " + regionLabel
         };
     }
 
@@ -203,11 +203,11 @@ public static class ClientReady
         return null;
     }
 
-    private static ClientReadyStatus Block(string title, string body, string version, string reason, bool setup = false) =>
+    private static ClientReadyStatus Block(string title, string body, string versionLabel, string reason, bool setup = false) =>
         new()
         {
             CanPlay = false, UpdateNeeded = false, SetupNeeded = setup, Title = title,
-            Body = body, VersionLabel = version, PlayReason = reason
+            Body = body, VersionLabel = versionLabel, PlayReason = reason
         };
 }
 
@@ -241,14 +241,14 @@ public static partial class ClientRegion
         if (selected is null)
             return new(GameRegion.Unknown, ClientRegionStatus.InvalidPath);
 
-        var comparison = entries.Where(e => e.Region is GameRegion.US or GameRegion.EU or GameRegion.JP)
+        var registered = entries.Where(e => e.Region is GameRegion.US or GameRegion.EU or GameRegion.JP)
             .Select(e => (e.Region, e.View, Path: RegistrationPath(e.Path)))
             .Where(e => e.Path is not null)
             .ToArray();
 
         // A 64-bit PlayOnline entry for a 32-bit loader is not ambiguity;
         // it is an unusable entry and must not redirect the client path.
-        var usable = comparison
+        var usable = registered
             .Where(e => e.View == RegistryView.Registry32)
             .ToArray();
 
@@ -265,7 +265,7 @@ public static partial class ClientRegion
         if (usable.Length > 0)
             return new(GameRegion.Unknown, ClientRegionStatus.DifferentRegisteredFolder);
 
-        bool only64 = comparison.Any(e => e.View == RegistryView.Registry64);
+        bool only64 = registered.Any(e => e.View == RegistryView.Registry64);
         return new(GameRegion.Unknown,
             only64 ? ClientRegionStatus.Registration64Only : ClientRegionStatus.NoRegistration);
     }
@@ -290,17 +290,17 @@ public static partial class ClientRegion
 
     private static IEnumerable<ClientRegistration> ReadRegistrations()
     {
-        var keys = new List<ClientRegistration>();
+        var registrations = new List<ClientRegistration>();
         foreach (var view in new[] { RegistryView.Registry32, RegistryView.Registry64 })
-            foreach (var entry in new[] { (GameRegion.US, "PlayOnlineUS"), (GameRegion.EU, "PlayOnlineEU"), (GameRegion.JP, "PlayOnline") })
+            foreach (var (region, keyName) in new[] { (GameRegion.US, "PlayOnlineUS"), (GameRegion.EU, "PlayOnlineEU"), (GameRegion.JP, "PlayOnline") })
             {
                 try
                 {
                     using var hklm = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, view);
-                    using var key = hklm.OpenSubKey(@"SOFTWARE\" + entry.Item2 + @"\InstallFolder");
+                    using var key = hklm.OpenSubKey(@"SOFTWARE\" + keyName + @"\InstallFolder");
                     var value = key?.GetValue("0001") as string;
-                    if (value is not null && !string.IsNullOrWhiteSpace(value))
-                        keys.Add(new ClientRegistration(entry.Item1, value, view));
+                    if (!string.IsNullOrWhiteSpace(value))
+                        registrations.Add(new ClientRegistration(region, value, view));
                 }
                 catch (System.Security.SecurityException)
                 {
@@ -312,7 +312,7 @@ public static partial class ClientRegion
                 }
             }
 
-        return keys;
+        return registrations;
     }
 
     public static GameRegion Detect(string game) => Inspect(game).Region;
@@ -323,7 +323,7 @@ public static partial class ClientRegion
         if (!System.Text.RegularExpressions.Regex.IsMatch(complete, "^[A-Fa-f0-9]{64}$"))
             throw new System.IO.IOException("Invalid completion record.");
         System.IO.File.WriteAllText(System.IO.Path.Combine(game, IdentityFile),
-            System.Text.Json.JsonSerializer.Serialize(new ClientIdentity("US", "30260904_1", complete)));
+            System.Text.Json.JsonSerializer.Serialize(new ClientIdentity("US", ClientFreeze.TargetVersion, complete)));
     }
 
     public static GameRegion RequireEnglish(string game)

@@ -18,8 +18,8 @@ public static class FailureDiagnostics
         {
             var root = error;
             while (root.InnerException != null) root = root.InnerException;
-            var frame = new StackTrace(root).GetFrames()?.Select(f => f.GetMethod()).FirstOrDefault(m => m?.DeclaringType?.Namespace?.StartsWith("SelveRo", StringComparison.Ordinal) == true);
-            var component = frame == null ? "unavailable" : frame.DeclaringType!.Name + "." + frame.Name;
+            var method = new StackTrace(root).GetFrames()?.Select(f => f.GetMethod()).FirstOrDefault(m => m?.DeclaringType?.Namespace?.StartsWith("SelveRo", StringComparison.Ordinal) == true);
+            var component = method == null ? "unavailable" : method.DeclaringType!.Name + "." + method.Name;
             var report = new Failure(Clean(action), Clean(root.GetType().Name), "0x" + root.HResult.ToString("X8"), Clean(component));
             AtomicFile.WriteText(PathFor(directory), JsonSerializer.Serialize(report));
         }

@@ -21,18 +21,17 @@ public static class LaunchService
         {
             if (string.IsNullOrWhiteSpace(rennetiaPath) || !Directory.Exists(rennetiaPath))
                 throw new InvalidOperationException("Set your Rennetia folder, or switch the client to Ashita / xiloader.");
-            var root = rennetiaPath;
             var profileName = string.IsNullOrWhiteSpace(displaySlug) ? "Legendary" : "Legendary-" + displaySlug;
             if (ManagedRennetia.IsManaged(ffxiPath))
             {
                 ManagedRennetia.Validate(rennetiaPath);
-                RennetiaBootService.WriteLegendaryProfile(root, Path.Combine(root, "pol.exe"), ManagedRennetia.Command(command, ffxiPath), profileName, ffxiPath);
-                Process.Start(ManagedRennetia.StartInfo(root, ffxiPath, profileName));
+                RennetiaBootService.WriteLegendaryProfile(rennetiaPath, Path.Combine(rennetiaPath, "pol.exe"), ManagedRennetia.Command(command, ffxiPath), profileName, ffxiPath);
+                Process.Start(ManagedRennetia.StartInfo(rennetiaPath, ffxiPath, profileName));
             }
             else
             {
-                RennetiaBootService.WriteLegendaryProfile(root, xiloaderPath, command, profileName, ffxiPath);
-                RennetiaBootService.Launch(root, profileName);
+                RennetiaBootService.WriteLegendaryProfile(rennetiaPath, xiloaderPath, command, profileName, ffxiPath);
+                RennetiaBootService.Launch(rennetiaPath, profileName);
             }
             return "Launching through Rennetia.";
         }

@@ -22,7 +22,7 @@ public static class LauncherPackage {
         }
     }
 
-    public static void Extract(string archive, string destination, bool @managed = false) {
+    public static void Extract(string archive, string destination, bool managed = false) {
         using var zip = ZipFile.OpenRead(archive);
         var entries = zip.Entries.Where(x => !x.FullName.EndsWith('/')).ToArray();
         var paths = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
@@ -35,9 +35,9 @@ public static class LauncherPackage {
         }
         if (entries.Length == 0 || total > 2_147_483_648 || !entries.Any(x => x.FullName == "SelveRo.exe"))
             throw new IOException("Invalid launcher package.");
-        if (entries.Any(x => x.FullName.Equals("client-release.json", StringComparison.OrdinalIgnoreCase)) != @managed)
+        if (entries.Any(x => x.FullName.Equals("client-release.json", StringComparison.OrdinalIgnoreCase)) != managed)
             throw new IOException("The update package does not match this installation type.");
-        if (@managed) {
+        if (managed) {
             using var channel = new StreamReader((entries.SingleOrDefault(x => x.FullName.Equals("launcher.channel", StringComparison.OrdinalIgnoreCase)) ?? throw new IOException("Managed update channel is missing.")).Open());
             if (channel.ReadToEnd().Trim() != "managed-stable")
                 throw new IOException("Unexpected managed update channel.");

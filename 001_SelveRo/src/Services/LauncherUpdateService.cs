@@ -41,7 +41,7 @@ public sealed class LauncherUpdateService
         ValidateDistribution(feed.Manifest.Distribution, ManagedClient.SetupAvailable);
         progress?.Report($"Downloading launcher {feed.Manifest.Version}…");
         if (feed.Manifest.Size <= 0 || feed.Manifest.Size > 512L * 1024 * 1024) throw new IOException("Invalid launcher download size.");
-        StoragePreflight.Ensure(new[] { (Path.GetTempPath(), feed.Manifest.Size * 4), (AppContext.BaseDirectory!, feed.Manifest.Size * 4) });
+        StoragePreflight.Ensure(new[] { (Path.GetTempPath(), feed.Manifest.Size * 4), (AppContext.BaseDirectory, feed.Manifest.Size * 4) });
         LauncherPackage.EnsureWritable(AppContext.BaseDirectory);
         var bytes = await ReadZipAsync(source, feed.Manifest, key, cancel);
         if (bytes.Length != feed.Manifest.Size) throw new IOException("The launcher download was incomplete. Please retry.");
@@ -83,8 +83,7 @@ public sealed class LauncherUpdateService
         {
             DownloadSource.ValidateRemote(source);
             using var http = CreateHttp(key);
-            var url = Combine(source, "manifest.json");
-            var json = (await http.GetStringAsync(url, cancel)).TrimStart('\uFEFF');
+            var json = (await http.GetStringAsync(Combine(source, "manifest.json"), cancel)).TrimStart('\uFEFF');
             return JsonSerializer.Deserialize<LauncherManifest>(json, JsonOptions);
         }
         var path = Path.Combine(source, "manifest.json");

@@ -149,9 +149,8 @@ public static class ManagedClient
             if (saveRecipe) File.WriteAllBytes(Path.Combine(staging, ".download-baseline.json"), recipeBytes);
             File.WriteAllText(Path.Combine(staging, ".complete"), manifestHash);
             ClientRegion.StampLocalBaseline(staging);
-            string currentMark = Path.Combine(root, "current.txt");
-            File.WriteAllText(currentMark + ".new", id);
-            File.Move(currentMark + ".new", currentMark, true);
+            File.WriteAllText(mark + ".new", id);
+            File.Move(mark + ".new", mark, true);
             progress?.Report("Verified Legendary game copy prepared. Previous installations retained.");
             return staging;
         }

@@ -9,8 +9,7 @@ public static class ManagedLaunchPolicy
             if (requireManaged) throw new IOException("Run Set up / Repair Legendary to download and verify your separate game copy before playing.");
             if (!string.IsNullOrWhiteSpace(game))
             {
-                string gameFull = ClientRegion.Canonical(game);
-                if (gameFull.StartsWith(ClientRegion.Canonical(root) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase) || File.Exists(Path.Combine(game, ".legendary-client.json")))
+                if (ClientRegion.Canonical(game).StartsWith(ClientRegion.Canonical(root) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase) || File.Exists(Path.Combine(game, ".legendary-client.json")))
                     throw new IOException("The managed client's preparation recipe is missing. Run Set up / Repair Legendary before playing.");
             }
             return;

@@ -14,7 +14,7 @@ public static class ManagedRuntime
 public static async Task RepairAsync(string manifestPath, string zipPath, string kind, string destination, IProgress<string>? progress, CancellationToken ct)
 {
  if(!File.Exists(manifestPath)&&!File.Exists(zipPath))return;
- string raw = await File.ReadAllTextAsync(manifestPath, ct); var manifest=JsonSerializer.Deserialize<RuntimeManifest>(raw) ?? throw new IOException("Missing runtime repair manifest.");
+ var manifest=JsonSerializer.Deserialize<RuntimeManifest>(await File.ReadAllTextAsync(manifestPath, ct)) ?? throw new IOException("Missing runtime repair manifest.");
  if(manifest.Schema!=1||manifest.Client!=kind||manifest.Files.Count==0)throw new IOException("Invalid runtime repair manifest.");
  var expected=manifest.Files.Select(f=>new UpdateFile{Path=f.Path,Sha256=f.Sha256,Size=f.Size}).ToArray(); UpdateTransaction.Validate(expected, destination);
  using var zip=ZipFile.OpenRead(zipPath);

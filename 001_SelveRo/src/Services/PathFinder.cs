@@ -440,7 +440,7 @@ public static class PathFinder
                 catch { /* ignore */ }
 
                 if (!string.IsNullOrWhiteSpace(value))
-                    yield return value!;
+                    yield return value;
             }
         }
     }

@@ -26,8 +26,8 @@ public sealed class PortalClient
         new PortalWarpDest { Key = "whitegate", Name = "Whitegate" },
     ];
 
-    /// <summary>Shared across instances so the session cookie survives panel opens.</summary>
     public static readonly JsonSerializerOptions Json = new();
+    /// <summary>Shared across instances so the session cookie survives panel opens.</summary>
     private static readonly CookieContainer Cookies = new();
     private static readonly HttpClient Http = Create();
     private static readonly HttpClient TestServerHttp = CreateTestServerHttp();

@@ -81,12 +81,12 @@ public sealed class SettingsStore
             {
                 // Never replace the last known good backup with a corrupt file.
                 if (ReadSettings(SettingsPath) != null)
-                    Services.AtomicFile.WriteText(SettingsPath + ".bak", File.ReadAllText(SettingsPath));
+                    AtomicFile.WriteText(SettingsPath + ".bak", File.ReadAllText(SettingsPath));
                 else
                     File.Copy(SettingsPath, SettingsPath + ".corrupt-" + Guid.NewGuid().ToString("N"));
             }
-            Services.AtomicFile.WriteText(SettingsPath, json);
-            if (!File.Exists(SettingsPath + ".bak")) Services.AtomicFile.WriteText(SettingsPath + ".bak", json);
+            AtomicFile.WriteText(SettingsPath, json);
+            if (!File.Exists(SettingsPath + ".bak")) AtomicFile.WriteText(SettingsPath + ".bak", json);
         }
     }
 
@@ -95,9 +95,9 @@ public sealed class SettingsStore
     {
         if (string.IsNullOrEmpty(plain)) return "";
         byte[] bytes = System.Text.Encoding.UTF8.GetBytes(plain);
-        byte[] sealed_ = System.Security.Cryptography.ProtectedData.Protect(bytes, null,
+        byte[] encrypted = System.Security.Cryptography.ProtectedData.Protect(bytes, null,
             System.Security.Cryptography.DataProtectionScope.CurrentUser);
-        return Convert.ToBase64String(sealed_);
+        return Convert.ToBase64String(encrypted);
     }
 
     public static string Unprotect(string protectedValue)
@@ -105,8 +105,8 @@ public sealed class SettingsStore
         if (string.IsNullOrEmpty(protectedValue)) return "";
         try
         {
-            byte[] sealed_ = Convert.FromBase64String(protectedValue);
-            byte[] bytes = System.Security.Cryptography.ProtectedData.Unprotect(sealed_, null,
+            byte[] encrypted = Convert.FromBase64String(protectedValue);
+            byte[] bytes = System.Security.Cryptography.ProtectedData.Unprotect(encrypted, null,
                 System.Security.Cryptography.DataProtectionScope.CurrentUser);
             return System.Text.Encoding.UTF8.GetString(bytes);
         }

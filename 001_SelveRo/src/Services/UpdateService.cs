@@ -136,12 +136,12 @@ public sealed class UpdateService
     {
         if (string.IsNullOrWhiteSpace(destRoot) || !Directory.Exists(destRoot)) return manifest.Files.Count;
         if (!overlay && !PathFinder.LooksLikeFfxi(destRoot)) return manifest.Files.Count;
-        return manifest.Files.Count(@file =>
+        return manifest.Files.Count(file =>
         {
-            if (overlay && ItemDatGuard.IsPalUiRel(@file.Path)) return false;
-            var dest = UpdateTransaction.SafePath(destRoot, @file.Path);
+            if (overlay && ItemDatGuard.IsPalUiRel(file.Path)) return false;
+            var dest = UpdateTransaction.SafePath(destRoot, file.Path);
             if (!File.Exists(dest)) return overlay;
-            return !HashesMatch(dest, @file.Sha256);
+            return !HashesMatch(dest, file.Sha256);
         });
     }
 

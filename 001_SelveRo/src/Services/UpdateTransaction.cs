@@ -72,11 +72,11 @@ public static class UpdateTransaction
     }
     public static void Recover(string root)
     {
-        var work = Path.Combine(Path.GetFullPath(root), Folder); ManagedClient.CheckAncestry(work); var files = Path.Combine(work, "journal.json");
+        var work = Path.Combine(Path.GetFullPath(root), Folder); ManagedClient.CheckAncestry(work); var journal = Path.Combine(work, "journal.json");
         if (!Directory.Exists(work)) return;
-        if (File.Exists(files) && !File.Exists(Path.Combine(work, "committed")))
+        if (File.Exists(journal) && !File.Exists(Path.Combine(work, "committed")))
         {
-            var entries = JsonSerializer.Deserialize<List<Entry>>(File.ReadAllText(files)) ?? throw new IOException("Unreadable update recovery record.");
+            var entries = JsonSerializer.Deserialize<List<Entry>>(File.ReadAllText(journal)) ?? throw new IOException("Unreadable update recovery record.");
             for (var i = 0; i < entries.Count; i++)
             {
                 SafePath(root, entries[i].Path); var backup = Path.Combine(work, "old-" + i); ManagedClient.CheckAncestry(backup);
