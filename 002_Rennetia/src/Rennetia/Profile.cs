@@ -125,23 +125,23 @@ namespace Launcher
             return File.Exists(InitPath) ? File.ReadAllLines(InitPath).ToList() : new List<string>();
         }
 
-        static List<string> Loaded(Regex line)
+        static List<string> Loaded(Regex pattern)
         {
-            return Lines().Select(l => line.Match(l)).Where(m => m.Success).Select(m => m.Groups[1].Value).ToList();
+            return Lines().Select(l => pattern.Match(l)).Where(m => m.Success).Select(m => m.Groups[1].Value).ToList();
         }
 
-        static void Enable(Regex line, string name, string text)
+        static void Enable(Regex pattern, string name, string text)
         {
-            if (Loaded(line).Contains(name))
+            if (Loaded(pattern).Contains(name))
                 return;
 
             Directory.CreateDirectory(Path.GetDirectoryName(InitPath));
             File.WriteAllLines(InitPath, Lines().Concat(new[] { text }), new UTF8Encoding(false));
         }
 
-        static void Disable(Regex line, string name)
+        static void Disable(Regex pattern, string name)
         {
-            File.WriteAllLines(InitPath, Lines().Where(l => line.Match(l).Groups[1].Value != name), new UTF8Encoding(false));
+            File.WriteAllLines(InitPath, Lines().Where(l => pattern.Match(l).Groups[1].Value != name), new UTF8Encoding(false));
         }
     }
 }

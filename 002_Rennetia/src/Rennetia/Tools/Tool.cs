@@ -9,7 +9,7 @@ namespace Launcher
     {
         bool isValid;
         bool isWorking;
-        bool Active;
+        bool isActive;
 
         public abstract string Name { get; }
 
@@ -32,11 +32,11 @@ namespace Launcher
         {
             get
             {
-                return this.Active;
+                return this.isActive;
             }
             set
             {
-                this.Active = value;
+                this.isActive = value;
                 this.Work();
                 this.NotifyPropertyChanged("IsActive");
             }
@@ -68,7 +68,7 @@ namespace Launcher
         {
             await this.Wrap(async () =>
             {
-                if (this.Active)
+                if (this.isActive)
                     await this.Activate();
                 else
                     await this.Deactivate();
@@ -80,11 +80,11 @@ namespace Launcher
             this.IsWorking = true;
             try
             {
-                await action.Invoke();
+                await action();
             }
             finally
             {
-                this.Active = this.IsValid && this.CheckActive();
+                this.isActive = this.IsValid && this.CheckActive();
                 this.NotifyPropertyChanged("IsActive");
                 this.IsWorking = false;
             }
@@ -105,6 +105,6 @@ namespace Launcher
             PropertyChanged(this, new PropertyChangedEventArgs(property));
         }
 
-        public event PropertyChangedEventHandler PropertyChanged = (a, c) => { };
+        public event PropertyChangedEventHandler PropertyChanged = (s, e) => { };
     }
 }

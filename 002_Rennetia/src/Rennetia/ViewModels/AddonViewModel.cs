@@ -32,7 +32,7 @@ namespace Launcher.ViewModels
         {
             get
             {
-                return Profile.EnabledAddons.Any(profile => profile == this.Model.Name);
+                return Profile.EnabledAddons.Any(name => name == this.Model.Name);
             }
             set
             {

@@ -22,33 +22,31 @@ namespace Launcher.Views
         protected override void OnSourceInitialized(EventArgs e)
         {
             base.OnSourceInitialized(e);
+            uint attrValue = NativeMethods.DWMNCRP_ENABLED;
+
+            var margins = new NativeMethods.MARGINS
             {
-                uint attrValue = NativeMethods.DWMNCRP_ENABLED;
+                cyTopHeight = -1
+            };
 
-                var margins = new NativeMethods.MARGINS
+            var handle = new WindowInteropHelper(this).Handle;
+
+            try
+            {
+                bool composition;
+                Marshal.ThrowExceptionForHR(NativeMethods.DwmIsCompositionEnabled(out composition));
+
+                if (composition)
                 {
-                    cyTopHeight = -1
-                };
-
-                var handle = new WindowInteropHelper(this).Handle;
-
-                try
-                {
-                    bool composition;
-                    Marshal.ThrowExceptionForHR(NativeMethods.DwmIsCompositionEnabled(out composition));
-
-                    if (composition)
-                    {
-                        Marshal.ThrowExceptionForHR(NativeMethods.DwmSetWindowAttribute(handle, NativeMethods.DWMWA_NCRENDERING_POLICY, ref attrValue, sizeof(uint)));
-                        Marshal.ThrowExceptionForHR(NativeMethods.DwmExtendFrameIntoClientArea(handle, ref margins));
-                    }
+                    Marshal.ThrowExceptionForHR(NativeMethods.DwmSetWindowAttribute(handle, NativeMethods.DWMWA_NCRENDERING_POLICY, ref attrValue, sizeof(uint)));
+                    Marshal.ThrowExceptionForHR(NativeMethods.DwmExtendFrameIntoClientArea(handle, ref margins));
                 }
-                catch (DllNotFoundException)
-                {
-                }
-                catch (EntryPointNotFoundException)
-                {
-                }
+            }
+            catch (DllNotFoundException)
+            {
+            }
+            catch (EntryPointNotFoundException)
+            {
             }
         }
 

@@ -19,7 +19,7 @@ namespace Launcher.Views
 
         private void ResetTab(object sender, DependencyPropertyChangedEventArgs e)
         {
-            if (!(e.NewValue as bool? ?? true))
+            if (!(bool)e.NewValue)
                 RennetiaSettingsTab.IsChecked = true;
         }
     }

@@ -15,8 +15,7 @@ namespace Launcher.Views
 
         private void Launch(object sender, MouseButtonEventArgs e)
         {
-            var profile = (Profile)this.ProfileList.SelectedValue;
-            ((CoreViewModel)this.DataContext).Launch(profile);
+            ((CoreViewModel)this.DataContext).Launch((Profile)this.ProfileList.SelectedValue);
         }
     }
 }
